@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using Assets.Scripts;
 using TMPro;
 using UnityEngine.UI;
 
@@ -428,8 +429,8 @@ public class ActionManager : MonoBehaviour
         cardToPlay.transform.localPosition = Vector3.zero;
 
         if (gameManagerScript.currentScene == currentScene.SOLITAIRE) {
-            // Once reparented the card is the only child of the new stack, so this index is 0.
-            move.currentIndex = cardToPlay.transform.GetSiblingIndex();
+            // The new stack's index in the centre, where UndoDiscard looks for it.
+            move.currentIndex = cardStack.transform.GetSiblingIndex();
             stateManagerScript.SaveMove(move);
         }
         

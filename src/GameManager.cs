@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
+using Assets.Scripts;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 
