@@ -85,6 +85,13 @@ public static class Scenes
         Add<FirebaseManager>("Firebase Manager");
         Add<SubscriptionController>("Subscription Controller");
         Obj("Open Subscription Panel Button", null, true, typeof(Button));
+        // The price texts sit on their panels; the result popup holds its message, spinner and return button
+        Add<TextMeshProUGUI>("Subscription Register Price", Obj("Register Panel", null, false).transform);
+        Add<TextMeshProUGUI>("Subscription Only Price", Obj("Subscription Panel", null, false).transform);
+        Transform resultPopup = Obj("Result Popup", null, false).transform;
+        Add<TextMeshProUGUI>("Result Message", resultPopup);
+        Obj("Result Spinner", resultPopup, false);
+        Obj("Result Return Button", resultPopup, false, typeof(Button));
         Wire();
     }
 

@@ -51,8 +51,11 @@ public class DragDropManager : MonoBehaviour
             actionManagerScript.AddToTake(selectedCard, true);
             if (isNumberCard)
             {
+                // The answer card lets the turn be submitted, as a number card discarded or built does
                 hasPlayedNumberCard = true;
                 actionManagerScript.hasAnswerInTakeArea = true;
+                actionManagerScript.submitButton.SetActive(true);
+                StartCoroutine(actionManagerScript.DelaySubmitButtonInteractable());
             }
         }
         else if (actionManagerScript.isOverTable && cardController != null && !cardController.wasPlayed)

@@ -1,0 +1,264 @@
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+public class SolitaireTests : GameTest
+{
+    // Card ids of src/Resources/cards.json: red numbers 1-10 are 0-9
+    private const int Plus = 40, Times = 44, Half = 48, Squared = 53;
+    private static int Red(int value) => value - 1;
+
+    private void StartWith(params int[] hand)
+    {
+        Run("load Solitaire");
+        Transform playerHand = Area("Player Hand");
+        for (int i = playerHand.childCount - 1; i >= 0; i--)
+        {
+            Transform card = playerHand.GetChild(i);
+            card.SetParent(null);
+            Object.Destroy(card.gameObject);
+        }
+        Get<PlayerManager>().DrawCards(hand);
+        // No refills: the hand holds only these cards
+        Get<DeckManager>().deck.Clear();
+        Run("wait 0.2");
+    }
+
+    private static Stack Centre(int index) => Area("Centre").GetChild(index).GetComponent<Stack>();
+
+    private static int[] Hand() => Area("Player Hand").Cast<Transform>().Select(c => c.GetComponent<CardController>().card.cardID).ToArray();
+
+    private static string History() => string.Join("\n", Engine.AllObjects().Select(o => o.GetComponent<HistoryEntry>()).Where(h => h != null)
+        .SelectMany(h => h.GetComponentsInChildren<TextMeshProUGUI>()).Select(t => t.text));
+
+    private static string Popup() => Get<ActionManager>().popupWarning.activeSelf ? Get<ActionManager>().popupMessage.text : "";
+
+    [Fact]
+    public void GuestStartsSolitaireWithFiveCardsOfTheChosenCategories()
+    {
+        Run("click GuestSessionManager.StartGuestSession", "set GuestSessionManager.wildcardsToggles.0.isOn true",
+            "click GuestSessionManager.PlaySolitaire", "wait 2");
+
+        Assert.Equal("Solitaire", SceneController.GetLoadedScene());
+        Assert.Equal(5, Hand().Length);
+        PlayerManager player = Get<PlayerManager>();
+        string[] operations = Hand().Concat(Get<DeckManager>().deck).Select(id => player.GetCard(id).GetComponent<CardController>().card.operation).ToArray();
+        Assert.Equal(new[] { "", "+", "-" }, operations.Distinct().OrderBy(o => o, System.StringComparer.Ordinal));
+        Assert.Equal(40 + 2 + 2, operations.Length);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void DiscardMakesAStackAndAHistoryLine()
+    {
+        StartWith(Red(7), Red(2));
+        Run("drag hand 0 table");
+
+        Assert.Equal(7, Centre(0).value);
+        Assert.Equal(new[] { Red(2) }, Hand());
+        Run("click ActionManager.Commit", "wait 1");
+        Assert.Contains("Discard", History());
+        Assert.Contains("<color=red>7</color>", History());
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void BuildAppliesOperatorsFractionsAndIndices()
+    {
+        StartWith(Red(2), Times, Red(3), Half, Squared, Red(9));
+        Run("drag hand 0 table", "click ActionManager.Commit", "wait 1");
+        Run("drag hand 0 stack 0", "drag hand 0 stack 0");
+        Assert.Equal(6, Centre(0).value);
+        Assert.Equal("", Centre(0).operation);
+
+        Run("drag hand 0 stack 0", "drag hand 0 stack 0");
+        Assert.Equal(9, Centre(0).value);
+
+        Run("click ActionManager.Commit", "wait 1");
+        Assert.Contains("Build", History());
+        Assert.Contains(" on <color=red>2</color> = 2", History());
+        Assert.Contains("<color=red>3</color> on 2 = 6", History());
+        Assert.Contains("<sup>1</sup>⁄<sub>2</sub> on 6 = 3", History());
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void BuildRefusesAWildCardOnAWaitingStackAndAnyBuildOnTheLastTurn()
+    {
+        StartWith(Times, Times, Red(4));
+        Run("drag hand 0 table", "drag hand 0 stack 0");
+        Assert.Equal(2, Hand().Length);
+
+        Get<GameManager>().isLastTurn = true;
+        Run("drag hand 0 table", "drag hand 0 stack 1");
+        Assert.Equal(0, Centre(1).value);
+        Assert.Single(Hand());
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void JoinAddsTheStacksAndTheExpandedViewShowsBoth()
+    {
+        StartWith(Red(4), Red(5), Red(9), Times, Times);
+        Run("drag hand 0 table", "click ActionManager.Commit", "wait 1", "drag hand 0 table", "drag stack 0 stack 1", "wait 1");
+
+        Assert.Equal(1, Area("Centre").childCount);
+        Assert.Equal(9, Centre(0).value);
+        Run("click ActionManager.Commit", "wait 1");
+        Assert.Contains("Join", History());
+        Assert.Contains("<color=red>4</color> on <color=red>5</color> = 9", History());
+
+        Run("expand 0");
+        Transform cards = GameObject.FindGameObjectsWithTag("Expanded Stacks Panel").Single().transform.GetChild(1);
+        Assert.Equal(new[] { "<color=red>5(Clone)", "Plus Sign(Clone)", "<color=red>4(Clone)" }, cards.Cast<Transform>().Select(c => c.name));
+        Assert.Equal(0, Time.timeScale);
+        Run("click ExpandStackController.HideStackDetailsPanel");
+        Assert.Equal(1, Time.timeScale);
+        Assert.Empty(GameObject.FindGameObjectsWithTag("Expanded Stacks Panel"));
+
+        // Two stacks that both wait for a number can't be joined
+        Run("drag hand 1 stack 0", "drag hand 1 table", "drag stack 1 stack 0", "wait 1");
+        Assert.Equal(2, Area("Centre").childCount);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void TakeSendsTheCardsToTheWinStackAndScores()
+    {
+        StartWith(Red(3), Red(3), Red(9));
+        Run("drag hand 0 table", "click ActionManager.Commit", "wait 1");
+        Run("drag stack 0 take", "drag hand 0 take", "click ActionManager.Commit", "wait 1.5");
+
+        Assert.Equal(2, Area("Win Stack").childCount);
+        Assert.Equal(0, Area("Take Area").childCount);
+        Assert.True(Area("Win Stack").GetChild(0).GetComponent<CardController>().isInWinStack);
+        Assert.Equal(2, Get<ScoreManager>().totalCardsInWinPile);
+        Assert.Equal(6, Get<ScoreManager>().totalPoints);
+        Assert.Equal("2", Get<GameManager>().playerScore.text);
+        Assert.Contains("Take", History());
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void CommitRefusalsShowTheWarningAndStopTime()
+    {
+        StartWith(Red(4), Red(5), Red(6), Plus, Red(9));
+        Run("drag hand 0 table", "click ActionManager.Commit", "wait 1", "drag hand 0 table", "click ActionManager.Commit", "wait 1");
+
+        // Two stacks and no answer card
+        Run("drag stack 0 take", "drag stack 0 take", "click ActionManager.Commit");
+        Assert.StartsWith("An answer card is required", Popup());
+        Assert.Equal(0, Time.timeScale);
+        Run("click ActionManager.HidePopupWarning");
+        Assert.Equal(1, Time.timeScale);
+
+        // The answer doesn't match the stacks
+        Run("drag hand 0 take", "click ActionManager.Commit");
+        Assert.StartsWith("You’ve made an invalid move", Popup());
+        Run("click ActionManager.HidePopupWarning", "click ActionManager.UndoAction", "click ActionManager.UndoAction", "click ActionManager.UndoAction");
+        Assert.Equal(2, Area("Centre").childCount);
+
+        // A lone card in the take area
+        Run("drag hand 0 take", "click ActionManager.Commit");
+        Assert.StartsWith("At least two cards", Popup());
+        Run("click ActionManager.HidePopupWarning", "click ActionManager.UndoAction");
+
+        // A bluff: the built stack's value is in no hand card
+        Run("drag hand 1 stack 0", "drag hand 0 stack 0", "click ActionManager.Commit");
+        Assert.StartsWith("You don't have the answer in your hand!", Popup());
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void OnlyOneNumberCardATurnWhileWildCardsAreFree()
+    {
+        StartWith(Red(4), Red(5), Plus, Times);
+        Run("drag hand 0 table", "drag hand 0 table", "drag hand 1 table", "drag hand 1 table");
+
+        Assert.Equal(new[] { Red(5) }, Hand());
+        Assert.Equal(3, Area("Centre").childCount);
+        Assert.True(Get<DragDropManager>().hasPlayedNumberCard);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void UndoTakesBackEachKindOfMove()
+    {
+        StartWith(Red(2), Red(3), Plus, Red(5));
+        Run("drag hand 0 table", "click ActionManager.Commit", "wait 1", "drag hand 0 table", "click ActionManager.Commit", "wait 1");
+        ActionManager action = Get<ActionManager>();
+
+        Run("drag hand 0 stack 1", "click ActionManager.UndoAction", "wait 1");
+        Assert.Equal("", Centre(1).operation);
+        Assert.Equal(new[] { Plus, Red(5) }, Hand());
+
+        Run("drag stack 0 stack 1", "wait 1", "click ActionManager.UndoAction", "wait 1");
+        Assert.Equal(new[] { 2f, 3f }, Area("Centre").Cast<Transform>().Select(s => s.GetComponent<Stack>().value));
+
+        Run("drag stack 0 take", "drag hand 1 take");
+        Assert.Equal(2, action.numberOfActions);
+        Assert.True(action.submitButton.activeSelf);
+        Run("click ActionManager.UndoAction", "click ActionManager.UndoAction");
+        Assert.Equal(0, Area("Take Area").childCount);
+        Assert.False(action.hasAnswerInTakeArea);
+        Assert.False(action.submitButton.activeSelf);
+        Assert.Equal(0, action.numberOfActions);
+        Assert.False(action.undoButton.activeSelf);
+
+        // Undoing a discard takes the new stack back, with others on the table
+        Run("drag hand 1 table", "click ActionManager.UndoAction", "wait 1");
+        Assert.Equal(new[] { 2f, 3f }, Area("Centre").Cast<Transform>().Select(s => s.GetComponent<Stack>().value).OrderBy(v => v));
+        Assert.Equal(new[] { Plus, Red(5) }, Hand());
+        Assert.False(Get<DragDropManager>().hasPlayedNumberCard);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void EndTurnRefillsTheHandAndTheGameEndsWhenDeckAndCentreAreEmpty()
+    {
+        Run("load Solitaire");
+        int deck = Get<DeckManager>().deck.Count;
+        Run("drag hand 0 table", "click ActionManager.Commit", "wait 1");
+        Assert.Equal(5, Hand().Length);
+        Assert.Equal(deck - 1, Get<DeckManager>().deck.Count);
+
+        StartWith(Red(3), Red(3));
+        Run("drag hand 0 table", "click ActionManager.Commit", "wait 1");
+        Run("drag stack 0 take", "drag hand 0 take", "click ActionManager.Commit", "wait 2.5");
+
+        GameManager game = Get<GameManager>();
+        Assert.True(game.endGamePanel.activeSelf);
+        Assert.Equal("cards", game.victoryConditionsText.text);
+        Assert.Equal("2", game.myScoreText.text);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void PauseRestartAndLeavingUseAGuestTry()
+    {
+        Run("click ServerCommunication.ConnectToServer");
+        StartWith(Red(4));
+        Run("click GameManager.ToggleOptionsMenu", "drag hand 0 table");
+        Assert.Equal(0, Area("Centre").childCount);
+        Run("click GameManager.ToggleOptionsMenu", "drag hand 0 table");
+        Assert.Equal(1, Area("Centre").childCount);
+
+        Run("click ActionManager.RestartGame Solitaire", "wait 1");
+        Assert.Equal(0, Area("Centre").childCount);
+        Assert.Equal(5, Hand().Length);
+
+        DataHandler.SaveData("isGuest", true);
+        DataHandler.SetAvailableTries(2);
+        Run("click CameraTransitionManager.LoadSceneFromSolitaire Solitaire", "wait 2");
+        Assert.Equal("Solitaire", SceneController.GetLoadedScene());
+        Assert.Equal(1, DataHandler.GetAvailableTries());
+        Run("click CameraTransitionManager.LoadSceneFromSolitaire Solitaire", "wait 2");
+        Assert.Equal("Guest", SceneController.GetLoadedScene());
+
+        DataHandler.SaveData("isGuest", false);
+        Run("load Solitaire", "click ActionManager.EndGame", "wait 2");
+        Assert.Equal("MainMenu", SceneController.GetLoadedScene());
+        AssertNoErrors();
+    }
+}
