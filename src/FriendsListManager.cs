@@ -13,6 +13,10 @@ public class FriendsListManager : MonoBehaviour
     [Header("Challenge")]
     [SerializeField] private GameObject wildCardSelectionPanel;
     [SerializeField] private GameObject inviteButton;
+    [SerializeField] private GameObject playBOTButton;
+    [SerializeField] private GameObject playSolitaireButton;
+    [SerializeField] private GameObject acceptInvitationButton;
+    [SerializeField] private GameObject declineInvitationButton;
     [SerializeField] private TextMeshProUGUI opponentPlayerName;
 
     public bool isFriendListLoaded = false;
@@ -58,8 +62,14 @@ public class FriendsListManager : MonoBehaviour
         ServerCommunication.opponentName = friends[index].name;
         opponentPlayerName.text = friends[index].name;
 
+        // The panel may still hold the buttons of an earlier use (bot, solitaire, an invitation
+        // received): the invite button is the only way on from a challenge.
         wildCardSelectionPanel.SetActive(true);
         inviteButton.SetActive(true);
+        playBOTButton.SetActive(false);
+        playSolitaireButton.SetActive(false);
+        acceptInvitationButton.SetActive(false);
+        declineInvitationButton.SetActive(false);
     }
 
     private string GetInitials(string name)

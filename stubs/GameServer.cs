@@ -22,6 +22,10 @@ namespace Stubs
 
         public event Action<string> MessageReceived;
 
+        private int connections;
+        /// <summary>How many times the game has connected.</summary>
+        public int Connections => connections;
+
         /// <summary>Texts the game sent over the WebSocket, newest last (a copy).</summary>
         public IReadOnlyList<string> Received
         {
@@ -117,6 +121,7 @@ namespace Stubs
                 {
                     HttpListenerWebSocketContext wsContext = await context.AcceptWebSocketAsync(null).ConfigureAwait(false);
                     socket = wsContext.WebSocket;
+                    Interlocked.Increment(ref connections);
                     await ReceiveLoop(wsContext.WebSocket).ConfigureAwait(false);
                 }
                 else
