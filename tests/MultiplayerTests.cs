@@ -267,4 +267,19 @@ public class MultiplayerTests : GameTest
         Assert.Contains("Hide", popup.GetComponent<Animator>().triggers);
         AssertNoErrors();
     }
+
+    [Fact]
+    public void SendsReachTheServerWholeAndInOrder()
+    {
+        Connect();
+        WsClient client = GameObject.Find("Server Communication Manager").GetComponent<ServerCommunication>().client;
+        string[] messages = Enumerable.Range(0, 50).Select(i => "{\"message\":\"" + (i == 25 ? new string('x', 100000) : "m" + i) + "\"}").ToArray();
+        foreach (string message in messages)
+        {
+            client.Send(message);
+        }
+
+        Assert.True(Engine.RunUntil(() => Host.Server.Received.Count >= 50 && Host.Server.Received[^1] == messages[49]));
+        Assert.Equal(messages, Host.Server.Received.TakeLast(50));
+    }
 }

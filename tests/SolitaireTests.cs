@@ -6,7 +6,7 @@ using Xunit;
 public class SolitaireTests : GameTest
 {
     // Card ids of src/Resources/cards.json: red numbers 1-10 are 0-9
-    private const int Plus = 40, Times = 44, Half = 48, Squared = 53;
+    private const int Plus = 40, Minus = 42, Times = 44, Divide = 46, Half = 48, TwoThirds = 51, Squared = 53, Cubed = 54;
     private static int Red(int value) => value - 1;
 
     private void StartWith(params int[] hand)
@@ -259,6 +259,64 @@ public class SolitaireTests : GameTest
         DataHandler.SaveData("isGuest", false);
         Run("load Solitaire", "click ActionManager.EndGame", "wait 2");
         Assert.Equal("MainMenu", SceneController.GetLoadedScene());
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void StackValueRules()
+    {
+        Run("load Solitaire");
+        PlayerManager player = Get<PlayerManager>();
+        Stack Play(int first, params int[] played)
+        {
+            GameObject stack = Object.Instantiate(Get<GameManager>().stackPrefab, Area("Centre"));
+            Object.Instantiate(player.GetCard(first), stack.transform);
+            Run("wait 0.1");
+            foreach (int id in played)
+            {
+                stack.GetComponent<Stack>().CalculateStackValue(player.GetCard(id));
+            }
+            return stack.GetComponent<Stack>();
+        }
+
+        Assert.Equal(5, Play(Red(8), Minus, Red(3)).value);
+        Assert.Equal(4, Play(Red(8), Divide, Red(2)).value);
+        Assert.Equal(27, Play(Red(3), Cubed).value);
+        Assert.Equal(4, Play(Red(6), TwoThirds).value, 3);
+        Assert.Equal("x", Play(Times).operation);
+
+        // Joining a stack onto one that waits for a number applies the operation
+        Stack waiting = Play(Red(2), Times);
+        waiting.CalculateStackValue(Play(Red(5)).gameObject);
+        Assert.Equal(10, waiting.value);
+        Assert.Equal(3, waiting.cardsToExpand.Count);
+        Assert.Single(waiting.stackedCards);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void FractionsFollowTheirNumeratorIntoTheDeck()
+    {
+        DataHandler.SaveData("complexFraction", true);
+        Run("load Solitaire");
+
+        PlayerManager player = Get<PlayerManager>();
+        string[] fractions = Hand().Concat(Get<DeckManager>().deck).Select(id => player.GetCard(id).name).Where(n => n.Contains("--")).OrderBy(n => n).ToArray();
+        Assert.Equal(new[] { "2--3", "3--4" }, fractions);
+    }
+
+    [Fact]
+    public void APointsGameScoresTheTakenNumberCardsValues()
+    {
+        DataHandler.SaveData("isForPoints", true);
+        StartWith(Red(4), Red(4));
+        Run("drag hand 0 table", "click ActionManager.Commit", "wait 1");
+        Run("drag stack 0 take", "drag hand 0 take", "click ActionManager.Commit", "wait 2.5");
+
+        GameManager game = Get<GameManager>();
+        Assert.Equal("8", game.playerScore.text);
+        Assert.Equal("points", game.victoryConditionsText.text);
+        Assert.Equal("8", game.myScoreText.text);
         AssertNoErrors();
     }
 }
