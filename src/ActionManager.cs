@@ -474,6 +474,7 @@ public class ActionManager : MonoBehaviour
         } else {
             move.moveType = moveType.BUILD;
             move.cardID = cardToPlay.GetComponent<CardController>().card.cardID;
+            move.previousIndex = cardToPlay.transform.GetSiblingIndex();
             move.currentIndex = otherStack.transform.GetSiblingIndex();
             move.otherStack = stateManagerScript.CreateStackState(otherStack);
             move.otherStack.prevID = stateManagerScript.GetIDs(otherStack);

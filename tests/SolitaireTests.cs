@@ -185,18 +185,18 @@ public class SolitaireTests : GameTest
     [Fact]
     public void UndoTakesBackEachKindOfMove()
     {
-        StartWith(Red(2), Red(3), Plus, Red(5));
+        StartWith(Red(2), Red(3), Red(5), Plus);
         Run("drag hand 0 table", "click ActionManager.Commit", "wait 1", "drag hand 0 table", "click ActionManager.Commit", "wait 1");
         ActionManager action = Get<ActionManager>();
 
-        Run("drag hand 0 stack 1", "click ActionManager.UndoAction", "wait 1");
+        Run("drag hand 1 stack 1", "click ActionManager.UndoAction", "wait 1");
         Assert.Equal("", Centre(1).operation);
-        Assert.Equal(new[] { Plus, Red(5) }, Hand());
+        Assert.Equal(new[] { Red(5), Plus }, Hand());
 
         Run("drag stack 0 stack 1", "wait 1", "click ActionManager.UndoAction", "wait 1");
         Assert.Equal(new[] { 2f, 3f }, Area("Centre").Cast<Transform>().Select(s => s.GetComponent<Stack>().value));
 
-        Run("drag stack 0 take", "drag hand 1 take");
+        Run("drag stack 0 take", "drag hand 0 take");
         Assert.Equal(2, action.numberOfActions);
         Assert.True(action.submitButton.activeSelf);
         Run("click ActionManager.UndoAction", "click ActionManager.UndoAction");
@@ -207,9 +207,9 @@ public class SolitaireTests : GameTest
         Assert.False(action.undoButton.activeSelf);
 
         // Undoing a discard takes the new stack back, with others on the table
-        Run("drag hand 1 table", "click ActionManager.UndoAction", "wait 1");
+        Run("drag hand 0 table", "click ActionManager.UndoAction", "wait 1");
         Assert.Equal(new[] { 2f, 3f }, Area("Centre").Cast<Transform>().Select(s => s.GetComponent<Stack>().value).OrderBy(v => v));
-        Assert.Equal(new[] { Plus, Red(5) }, Hand());
+        Assert.Equal(new[] { Red(5), Plus }, Hand());
         Assert.False(Get<DragDropManager>().hasPlayedNumberCard);
         AssertNoErrors();
     }
