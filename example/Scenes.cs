@@ -268,6 +268,7 @@ public static class Scenes
         Engine.RegisterResource("Popups/GeneralErrorPopup", Engine.Asset(() =>
         {
             GameObject popup = Obj("General Error Popup", null, true, typeof(Animator));
+            popup.GetComponent<Animator>().clipEndEvents["Hide"] = "DestroyPopup";
             GeneralErrorAnimation animation = popup.AddComponent<GeneralErrorAnimation>();
             animation.popupMessage = Add<TextMeshProUGUI>("Message", popup.transform);
             return popup;

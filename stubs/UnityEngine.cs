@@ -745,7 +745,17 @@ namespace UnityEngine
         public readonly List<string> triggers = new List<string>();
         private readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
 
-        public void SetTrigger(string name) => triggers.Add(name);
+        // Animation events: the method a triggered clip calls on the object's scripts as it ends
+        public readonly Dictionary<string, string> clipEndEvents = new Dictionary<string, string>();
+
+        public void SetTrigger(string name)
+        {
+            triggers.Add(name);
+            if (!clipEndEvents.TryGetValue(name, out string method)) return;
+            foreach (MonoBehaviour script in gameObject.GetComponents<MonoBehaviour>())
+                script.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(script, null);
+        }
+
         public void SetBool(string name, bool value) => bools[name] = value;
         public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo(1f);

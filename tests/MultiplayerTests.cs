@@ -258,13 +258,15 @@ public class MultiplayerTests : GameTest
     [Fact]
     public void ServerErrorShowsTheGeneralErrorPopup()
     {
-        Connect();
+        StartMatch(true, 0);
         Run("server {\"messageType\":\"error\",\"data\":{\"message\":\"Session expired\"}}");
 
         GeneralErrorAnimation popup = Get<GeneralErrorAnimation>();
         Assert.Equal("Session expired", popup.popupMessage.text);
-        Run("wait 3");
-        Assert.Contains("Hide", popup.GetComponent<Animator>().triggers);
+        // Its hide animation ends by removing it, so a later lost connection shows its own popup
+        Run("wait 3", "server drop");
+        Assert.True(popup == null);
+        Assert.NotNull(GameObject.Find("Connection Lost Popup(Clone)"));
         AssertNoErrors();
     }
 
