@@ -126,8 +126,6 @@ public static class Scenes
         SetField(friends, "friendEntryPrefab", friendEntryPrefab);
 
         // The level carousel: six levels 600 apart under a picker at the centre
-        GameObject carousel = Obj("Level Carousel", null, false);
-        UnityEngine.Object.Destroy(carousel);
         GameObject panel = new GameObject("Level Carousel Panel", typeof(RectTransform));
         CarouselPicker picker = panel.AddComponent<CarouselPicker>();
         SetField(picker, "levelImages", Enumerable.Range(1, 6).Select(i => new Sprite { name = "Level " + i }).ToArray());

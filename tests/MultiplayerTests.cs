@@ -32,7 +32,7 @@ public class MultiplayerTests : GameTest
     {
         // The server stand-in takes it in on its own thread
         JObject Find() => Host.Server.Received.Select(JObject.Parse).LastOrDefault(m => (string)m["message"] == message);
-        Assert.True(Engine.RunUntil(() => Find() != null), message + " not sent");
+        Assert.True(Engine.RunUntil(() => Find() != null), message + " not sent:\n" + string.Join("\n", log));
         return Find();
     }
 
@@ -102,15 +102,19 @@ public class MultiplayerTests : GameTest
     }
 
     [Fact]
-    public void InvalidTakeAndBluffAreReportedToTheServer()
+    public void ATakeThatDoesNotAddUpIsReportedToTheServer()
     {
         StartMatch(true, 2, 13);
         Run("drag hand 0 table", "click ActionManager.Commit", "wait 1", StartTurn, "drag stack 0 take", "drag hand 0 take");
         Assert.Equal(0, (int)Sent("addCardToTakeArea")["data"]["cardPositionInHand"]);
         Run("click ActionManager.Commit");
         Sent("invalidTake");
+        AssertNoErrors();
+    }
 
-        Run("click ActionManager.HidePopupWarning");
+    [Fact]
+    public void ABluffIsReportedToTheServer()
+    {
         StartMatch(true, 2, 40, 13);
         Run("drag hand 0 table", "drag hand 0 stack 0", "click ActionManager.Commit");
         Sent("bluff");
