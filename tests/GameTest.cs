@@ -27,6 +27,18 @@ public abstract class GameTest
         host = new Host(null, line => { lock (log) log.Add(line); });
     }
 
+    /// <summary>
+    /// Connects the game to the server stand-in, as signing in does.
+    /// </summary>
+    protected void ConnectToServer()
+    {
+        int connections = Host.Server.Connections;
+        Run("click ServerCommunication.ConnectToServer");
+        Assert.True(Engine.RunUntil(() => Host.Server.Connections > connections));
+        // A frame more starts the client's receive loop, which the connect continues into
+        Run("wait 0.1");
+    }
+
     protected void Run(params string[] commands)
     {
         foreach (string command in commands)

@@ -32,9 +32,7 @@ public class MenuTests : GameTest
 
     private void Connect(bool student = false, bool locked = false, bool valid = true)
     {
-        Engine.RunUntil(() => !Host.Server.Connected);
-        Run("click ServerCommunication.ConnectToServer");
-        Assert.True(Engine.RunUntil(() => Host.Server.Connected));
+        ConnectToServer();
         Run($"server {{\"messageType\":\"connected\",\"data\":{{\"isStudent\":{Lower(student)},\"lockMultiplayer\":{Lower(locked)},\"hasValidVersion\":{Lower(valid)}}}}}");
     }
 

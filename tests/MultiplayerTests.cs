@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
@@ -9,22 +10,17 @@ using Xunit;
 
 public class MultiplayerTests : GameTest
 {
-    private void Connect()
-    {
-        int connections = Host.Server.Connections;
-        Run("click ServerCommunication.ConnectToServer");
-        Assert.True(Engine.RunUntil(() => Host.Server.Connections > connections));
-    }
-
     // Card ids of src/Resources/cards.json: red numbers 1-10 are 0-9, blue 10-19
     private void StartMatch(bool isMyTurn, params int[] playerCards)
     {
         ServerCommunication.playerName = "Ann";
-        Connect();
+        ConnectToServer();
         // The server sends both at once, before the table loads
         Host.Server.Send("{\"messageType\":\"matchFound\",\"data\":{\"sessionID\":\"s1\",\"opponentName\":\"Bob\"}}");
         Host.Server.Send("{\"messageType\":\"initialState\",\"data\":{\"isMyTurn\":" + isMyTurn.ToString().ToLower() + ",\"checksum\":\"c0\",\"playerCards\":["
             + string.Join(",", playerCards) + "],\"opponentCards\":5}}");
+        WsClient client = GameObject.Find("Server Communication Manager").GetComponent<ServerCommunication>().client;
+        Assert.True(SpinWait.SpinUntil(() => client.receiveQueue.Count == 2, 5000));
         Run("wait 3.5");
     }
 
@@ -44,7 +40,7 @@ public class MultiplayerTests : GameTest
     [Fact]
     public void ConnectedMessageKeepsThePlayersFlags()
     {
-        Connect();
+        ConnectToServer();
         Run("server {\"messageType\":\"connected\",\"data\":{\"isStudent\":true,\"lockMultiplayer\":true,\"hasValidVersion\":false}}");
 
         Assert.True(ServerCommunication.isStudent);
@@ -277,7 +273,7 @@ public class MultiplayerTests : GameTest
     [Fact]
     public void SendsReachTheServerWholeAndInOrder()
     {
-        Connect();
+        ConnectToServer();
         WsClient client = GameObject.Find("Server Communication Manager").GetComponent<ServerCommunication>().client;
         string[] messages = Enumerable.Range(0, 50).Select(i => "{\"message\":\"" + (i == 25 ? new string('x', 100000) : "m" + i) + "\"}").ToArray();
         foreach (string message in messages)
