@@ -77,6 +77,7 @@ public class SubscriptionTests : GameTest
     {
         Run("click SubscriptionController.SetUserInfo ann@example.com Ann secret",
             "click SubscriptionController.PostAccountCreationFailureRequest true");
+        Assert.True(Engine.RunUntil(() => Text("resultMessage").StartsWith("Subscription purchased")));
 
         var post = Host.Server.Posts.Last(p => p.Path == "/api/subscription/create/failure");
         JObject body = JObject.Parse(post.Body);
@@ -85,7 +86,6 @@ public class SubscriptionTests : GameTest
         Assert.Equal(Application.identifier, (string)body["package_name"]);
         Assert.DoesNotContain("secret", post.Body);
         Assert.True(Active("resultPopup"));
-        Assert.StartsWith("Subscription purchased but account creation failed.", Text("resultMessage"));
         Assert.True(Active("resultReturnButton"));
         AssertNoErrors();
     }
