@@ -17,7 +17,7 @@ namespace Stubs
         private readonly HttpListener listener = new HttpListener();
         private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
         private readonly List<string> received = new List<string>();
-        private readonly List<(string Path, string Body, string Authorization)> posts = new List<(string, string, string)>();
+        private readonly List<(string Path, string Body, string Authorization, string AppVersion)> posts = new List<(string, string, string, string)>();
         private WebSocket socket;
 
         public event Action<string> MessageReceived;
@@ -32,8 +32,8 @@ namespace Stubs
             get { lock (received) return received.ToArray(); }
         }
 
-        /// <summary>Each POST to the web API: path, body and Authorization header (a copy).</summary>
-        public IReadOnlyList<(string Path, string Body, string Authorization)> Posts
+        /// <summary>Each POST to the web API: path, body, Authorization and X-App-Version headers (a copy).</summary>
+        public IReadOnlyList<(string Path, string Body, string Authorization, string AppVersion)> Posts
         {
             get { lock (posts) return posts.ToArray(); }
         }
@@ -192,7 +192,7 @@ namespace Stubs
             {
                 lock (posts)
                 {
-                    posts.Add((request.Url.AbsolutePath, body, authorization));
+                    posts.Add((request.Url.AbsolutePath, body, authorization, request.Headers["X-App-Version"]));
                 }
             }
 

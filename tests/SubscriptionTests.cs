@@ -100,11 +100,11 @@ public class SubscriptionTests : GameTest
         {
             Assert.Null(Await(Communication.SignInWithBackend()).Error);
             var signIn = Host.Server.Posts.Last(p => p.Path == "/api/token/login");
-            Assert.Equal(("/api/token/login", "Bearer token-6"), (signIn.Path, signIn.Authorization));
+            Assert.Equal(("Bearer token-6", Application.version), (signIn.Authorization, signIn.AppVersion));
 
             Assert.Null(Await(Communication.SetGameVersionOnFirestore()).Error);
             var version = Host.Server.Posts.Last(p => p.Path == "/api/account/game-version");
-            Assert.Equal(("/api/account/game-version", "Bearer token-6"), (version.Path, version.Authorization));
+            Assert.Equal(("Bearer token-6", Application.version), (version.Authorization, version.AppVersion));
             Assert.Equal("ann@example.com", (string)JObject.Parse(version.Body)["email"]);
         }
         finally
