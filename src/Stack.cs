@@ -89,7 +89,7 @@ public class Stack : MonoBehaviour
         return left;
     }
 
-    private List<int> GetCardIDs(Transform stack)
+    public static List<int> GetCardIDs(Transform stack)
     {
         List<int> ids = new List<int>();
         foreach (Transform card in stack)

@@ -61,11 +61,6 @@ public class StateManager : MonoBehaviour
 
     public int[] GetIDs(GameObject stack)
     {
-        int[] ids = new int[stack.transform.childCount];
-        for (int i = 0; i < ids.Length; i++)
-        {
-            ids[i] = stack.transform.GetChild(i).GetComponent<CardController>().card.cardID;
-        }
-        return ids;
+        return Stack.GetCardIDs(stack.transform).ToArray();
     }
 }

@@ -157,11 +157,6 @@ namespace UnityEngine
             EndOfFrame();
         }
 
-        public static void Run(float seconds, float dt = 1f / 30f)
-        {
-            for (float passed = 0; passed < seconds - 1e-4f; passed += dt) Step(dt);
-        }
-
         public static bool RunUntil(Func<bool> cond, float maxRealSeconds = 5f)
         {
             var watch = Stopwatch.StartNew();
