@@ -42,7 +42,7 @@ public class PlayerManager : MonoBehaviour
             if (cardPrefab.GetComponent<CardController>().card.cardID == cardID)
                 return cardPrefab;
         }
-        return blankCardPrefab;
+        return null;
     }
 
     public void DrawCards(int[] cardIDs)
