@@ -110,10 +110,11 @@ public class SolitaireTests : GameTest
         Assert.Contains("<color=red>4</color> on <color=red>5</color> = 9", History());
 
         Run("expand 0");
-        Transform cards = GameObject.FindGameObjectsWithTag("Expanded Stacks Panel").Single().transform.GetChild(1);
-        Assert.Equal(new[] { "<color=red>5(Clone)", "Plus Sign(Clone)", "<color=red>4(Clone)" }, cards.Cast<Transform>().Select(c => c.name));
+        Transform panel = GameObject.FindGameObjectsWithTag("Expanded Stacks Panel").Single().transform;
+        Assert.Equal(new[] { "<color=red>5(Clone)", "Plus Sign(Clone)", "<color=red>4(Clone)" }, panel.GetChild(1).Cast<Transform>().Select(c => c.name));
         Assert.Equal(0, Time.timeScale);
-        Run("click ExpandStackController.HideStackDetailsPanel");
+        panel.GetChild(2).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Run("wait 0.1");
         Assert.Equal(1, Time.timeScale);
         Assert.Empty(GameObject.FindGameObjectsWithTag("Expanded Stacks Panel"));
 
