@@ -179,9 +179,10 @@ public static class Scenes
         Obj("Submit Button", null, false, typeof(Button));
         Transform popup = Obj("Popup Warning", null, false).transform;
         Add<TextMeshProUGUI>("Popup Message", popup);
+        // The hide button is the popup's default; the disconnection popup hides it and shows it again
         foreach (string name in new[] { "Popup Warning Hide Button", "Popup Warning Return Button", "Abandon Game Button", "Spinner" })
         {
-            Obj(name, popup, false, typeof(Button));
+            Obj(name, popup, name.Contains("Hide"), typeof(Button));
         }
         Transform endPanel = Obj("End Game Panel", null, false).transform;
         foreach (string name in new[] { "End Game Message Text", "Victory Conditions Text", "My Score Text", "Opponent Score Text" })

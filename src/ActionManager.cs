@@ -170,12 +170,6 @@ public class ActionManager : MonoBehaviour
                     }
                 }
             }
-            // Per-turn stack state is reset for every centre stack, even on the paths that return
-            // early below, so a later undo cannot see which stacks changed.
-            stack.newCards.Clear();
-            stack.hasNewCards = false;
-            stack.hasChangedThisTurn = false;
-            stack.startingValue = stack.value;
         }
 
         // takeChecker is only true after a take with two or more values passed the rounding check,
@@ -212,6 +206,14 @@ public class ActionManager : MonoBehaviour
         submitButton.SetActive(false);
         dragDropScript.hasPlayedNumberCard = false;
         stackValues.Clear();
+        foreach (Transform slot in centre.transform)
+        {
+            Stack stack = slot.GetComponent<Stack>();
+            stack.newCards.Clear();
+            stack.hasNewCards = false;
+            stack.hasChangedThisTurn = false;
+            stack.startingValue = stack.value;
+        }
 
         if (playerHand.transform.childCount == 0)
         {

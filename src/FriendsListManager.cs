@@ -14,10 +14,8 @@ public class FriendsListManager : MonoBehaviour
     [SerializeField] private GameObject wildCardSelectionPanel;
     [SerializeField] private GameObject inviteButton;
     [SerializeField] private GameObject playBOTButton;
-    [SerializeField] private GameObject playSolitaireButton;
-    [SerializeField] private GameObject acceptInvitationButton;
-    [SerializeField] private GameObject declineInvitationButton;
     [SerializeField] private TextMeshProUGUI opponentPlayerName;
+    [SerializeField] private MainMenuManager mainMenuManagerScript;
 
     public bool isFriendListLoaded = false;
     private List<FriendInfo> friends = new List<FriendInfo>();
@@ -62,14 +60,12 @@ public class FriendsListManager : MonoBehaviour
         ServerCommunication.opponentName = friends[index].name;
         opponentPlayerName.text = friends[index].name;
 
-        // The panel may still hold the buttons of an earlier use (bot, solitaire, an invitation
-        // received): the invite button is the only way on from a challenge.
+        // The panel opens in its plain state, whatever an earlier use (bot, solitaire, an invitation
+        // received) left on it: the invite button is the only way on from a challenge.
+        mainMenuManagerScript.ResetWildCardSelectionPanel();
         wildCardSelectionPanel.SetActive(true);
         inviteButton.SetActive(true);
         playBOTButton.SetActive(false);
-        playSolitaireButton.SetActive(false);
-        acceptInvitationButton.SetActive(false);
-        declineInvitationButton.SetActive(false);
     }
 
     private string GetInitials(string name)

@@ -581,7 +581,7 @@ public class MainMenuManager : MonoBehaviour
         SetWildCardSelectionToggles(false);
     }
 
-    private void ResetWildCardSelectionPanel()
+    internal void ResetWildCardSelectionPanel()
     {
         headerMessage.text = "How do you want to play?";
         ResetToggles();

@@ -22,17 +22,28 @@ public class PlayerManager : MonoBehaviour
         if (SceneController.GetLoadedScene().Contains("Multiplayer"))
         {
             // A resumed game is dealt by its resume message instead
-            if (ServerCommunication.resumingDisconnection || ServerCommunication.initialState == null)
-                return;
-            DrawCards(ServerCommunication.initialState.playerCards);
-            DealCardsToOpponent(ServerCommunication.initialState.opponentCards);
-            isMyTurn = ServerCommunication.initialState.isMyTurn;
+            if (!ServerCommunication.resumingDisconnection)
+                DealInitialState();
         }
         else
         {
             isMyTurn = true;
             NewSolitaireTurn();
         }
+    }
+
+    /// <summary>
+    /// Deals the server's initial state once: when the table starts, or when the state arrives later.
+    /// </summary>
+    public void DealInitialState()
+    {
+        InitialState state = ServerCommunication.initialState;
+        if (state == null)
+            return;
+        ServerCommunication.initialState = null;
+        DrawCards(state.playerCards);
+        DealCardsToOpponent(state.opponentCards);
+        isMyTurn = state.isMyTurn;
     }
 
     public GameObject GetCard(int cardID)

@@ -190,7 +190,9 @@ public class ServerCommunication : MonoBehaviour
             
             isMyTurn = initialState.isMyTurn;
             checksum = initialState.checksum;
-            
+            // A table that has already started is dealt now; otherwise PlayerManager deals it at its start
+            if (SceneController.GetLoadedScene() == "Multiplayer")
+                GameObject.Find("Player Manager").GetComponent<PlayerManager>().DealInitialState();
         }
         else if (serverMessage.messageType.Equals("discard"))
         {

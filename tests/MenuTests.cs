@@ -302,8 +302,10 @@ public class MenuTests : GameTest
 
         Run("server {\"messageType\":\"invitationReceived\",\"data\":{\"opponentUID\":\"b2\",\"opponentName\":\"Bob\",\"victoryConditions\":\"points\"}}",
             "click MainMenuManager.DeclineInvitation", "click FriendEntry.ChallengeFriendHelper");
-        Assert.True(Panel("inviteButton").activeSelf);
+        Assert.True(Panel("inviteButton").activeSelf && Panel("wildCardSelectionBackButton").activeSelf);
         Assert.DoesNotContain(others, p => Panel(p).activeSelf);
+        Assert.Equal("How do you want to play?", Text(Menu, "headerMessage"));
+        Assert.True(Wildcards.Concat(Scoring).All(t => t.interactable));
         Assert.Equal("c3", ServerCommunication.opponentID);
         AssertNoErrors();
     }

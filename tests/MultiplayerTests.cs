@@ -66,6 +66,14 @@ public class MultiplayerTests : GameTest
         Assert.Equal("cards", game.playerVictoryConditions.text);
         Assert.Equal(Color.red, GameObject.Find("Player Turn Indicator 1").GetComponent<Image>().color);
         Assert.Equal(Color.green, GameObject.Find("Opponent Turn Indicator 1").GetComponent<Image>().color);
+
+        // A next match whose state comes once its table has started is dealt then, and only its own
+        Run("server {\"messageType\":\"matchFound\",\"data\":{\"sessionID\":\"s2\",\"opponentName\":\"Cy\"}}", "wait 2");
+        Assert.Equal(0, Area("Player Hand").childCount);
+        Run("server {\"messageType\":\"initialState\",\"data\":{\"isMyTurn\":true,\"checksum\":\"c0\",\"playerCards\":[5],\"opponentCards\":4}}");
+        Assert.Equal("<color=red>6(Clone)", Area("Player Hand").GetChild(0).name);
+        Assert.Equal((1, 4), (Area("Player Hand").childCount, Area("Opponent Hand").childCount));
+        Assert.True(Get<PlayerManager>().isMyTurn);
         AssertNoErrors();
     }
 

@@ -150,6 +150,7 @@ public class SolitaireTests : GameTest
         // Two stacks and no answer card
         Run("drag stack 0 take", "drag stack 0 take", "click ActionManager.Commit");
         Assert.StartsWith("An answer card is required", Popup());
+        Assert.True(Get<ActionManager>().popupWarningHideButton.activeInHierarchy);
         Assert.Equal(0, Time.timeScale);
         Run("click ActionManager.HidePopupWarning");
         Assert.Equal(1, Time.timeScale);
@@ -166,8 +167,16 @@ public class SolitaireTests : GameTest
         Run("click ActionManager.HidePopupWarning", "click ActionManager.UndoAction");
 
         // A bluff: the built stack's value is in no hand card
+        float before = Centre(0).value;
         Run("drag hand 1 stack 0", "drag hand 0 stack 0", "click ActionManager.Commit");
         Assert.StartsWith("You don't have the answer in your hand!", Popup());
+        Assert.True(Get<ActionManager>().popupWarningHideButton.activeInHierarchy);
+        // Committed again it is still a bluff, and the undo it asks for takes the build back
+        Run("click ActionManager.HidePopupWarning", "click ActionManager.Commit");
+        Assert.StartsWith("You don't have the answer in your hand!", Popup());
+        Run("click ActionManager.HidePopupWarning", "click ActionManager.UndoAction", "wait 1", "click ActionManager.UndoAction", "wait 1");
+        Assert.Equal(before, Centre(0).value);
+        Assert.Equal(3, Hand().Length);
         AssertNoErrors();
     }
 
@@ -283,7 +292,7 @@ public class SolitaireTests : GameTest
         Assert.Equal(5, Play(Red(8), Minus, Red(3)).value);
         Assert.Equal(4, Play(Red(8), Divide, Red(2)).value);
         Assert.Equal(27, Play(Red(3), Cubed).value);
-        Assert.Equal(4, Play(Red(6), TwoThirds).value, 3);
+        Assert.Equal(4, Play(Red(6), TwoThirds).value);
         Assert.Equal("x", Play(Times).operation);
 
         // Joining a stack onto one that waits for a number applies the operation
