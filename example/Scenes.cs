@@ -15,6 +15,25 @@ public static class Scenes
     private static GameObject[] cardPrefabs;
     private static GameObject blankCardPrefab, stackPrefab, historyEntryPrefab, detailsPanelPrefab, plusSignPrefab, friendEntryPrefab;
 
+    // The buttons that the scripts show, hide, enable or disable through a field, and the call each
+    // one's onClick holds in the scene: "Script.buttonField Script.Method [argument]"
+    private static readonly string[] buttonCalls =
+    {
+        "ActionManager.submitButton ActionManager.Commit", "ActionManager.undoButton ActionManager.UndoAction",
+        "ActionManager.popupWarningHideButton ActionManager.HidePopupWarning", "GameManager.popupWarningHideButton GameManager.HidePopupWarningHelper",
+        "ActionManager.popupWarningReturnButton ActionManager.EndGame", "GameManager.endGameButton ActionManager.EndGame",
+        "GameManager.abandonGameButton GameManager.AbandonGame", "GuestSessionManager.startGuestSessionButton GuestSessionManager.StartGuestSession",
+        "MainMenuManager.singlePlayerButton MainMenuManager.ShowSinglePlayerPanel", "MainMenuManager.multiplayerButton MainMenuManager.ShowMutiplayerModePanel",
+        "MainMenuManager.classmatesButton MainMenuManager.FetchFriends class", "MainMenuManager.schoolmatesButton MainMenuManager.FetchFriends school",
+        "MainMenuManager.playRandomButton MainMenuManager.SearchRandomGame", "MainMenuManager.playHostedButton MainMenuManager.HostGame",
+        "MainMenuManager.playBOTButton MainMenuManager.PlayBOT", "MainMenuManager.playSolitaireButton MainMenuManager.PlaySolitaire",
+        "MainMenuManager.inviteButton MainMenuManager.SendInvitation", "MainMenuManager.acceptInvitationButton MainMenuManager.AcceptInvitation",
+        "MainMenuManager.declineInvitationButton MainMenuManager.DeclineInvitation", "MainMenuManager.wildCardSelectionBackButton MainMenuManager.HidePopupPanels",
+        "MainMenuManager.accountButton MainMenuManager.ToggleUserAccountPanel",
+        "SubscriptionController.openSubscriptionPanelButton SubscriptionController.ToggleSubscriptionPanel",
+        "SubscriptionController.resultReturnButton SubscriptionController.ToggleResultPopup",
+    };
+
     public static void Register()
     {
         MakePrefabs();
@@ -84,6 +103,10 @@ public static class Scenes
         SetField(guest, "maxTries", 10);
         Add<FirebaseManager>("Firebase Manager");
         Add<SubscriptionController>("Subscription Controller");
+        // The guest popup holds the tries and the start button
+        Transform guestPopup = Obj("Guest Session Popup", null, false).transform;
+        Add<TextMeshProUGUI>("Current Tries Text", guestPopup);
+        Add<Button>("Start Guest Session Button", guestPopup);
         Obj("Open Subscription Panel Button", null, true, typeof(Button));
         // The price texts sit on their panels; the result popup holds its message, spinner and return button
         Add<TextMeshProUGUI>("Subscription Register Price", Obj("Register Panel", null, false).transform);
@@ -338,6 +361,22 @@ public static class Scenes
                 }
             }
         }
+
+        foreach (string[] call in buttonCalls.Select(c => c.Split(' ', '.')))
+        {
+            Component owner = ScriptOfType(call[0]), target = ScriptOfType(call[2]);
+            if (owner == null || target == null)
+                continue;
+            object field = Host.FieldOf(owner.GetType(), call[1]).GetValue(owner);
+            GameObject button = field as GameObject ?? ((Component)field).gameObject;
+            Engine.AddPersistentCall((button.GetComponent<Button>() ?? button.AddComponent<Button>()).onClick, target, call[3], call.Length > 4 ? call[4] : null);
+        }
+    }
+
+    private static Component ScriptOfType(string name)
+    {
+        Type type = typeof(ServerCommunication).Assembly.GetType(name);
+        return Engine.AllObjects().Select(o => o.GetComponent(type)).FirstOrDefault(c => c != null);
     }
 
     private static bool IsSceneType(Type type)

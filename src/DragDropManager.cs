@@ -49,13 +49,13 @@ public class DragDropManager : MonoBehaviour
         else if (actionManagerScript.isOverTakeStack)
         {
             actionManagerScript.AddToTake(selectedCard, true);
+            // Whatever goes to the take area can be submitted, as in Act; Commit judges the take
+            actionManagerScript.submitButton.SetActive(true);
+            StartCoroutine(actionManagerScript.DelaySubmitButtonInteractable());
             if (isNumberCard)
             {
-                // The answer card lets the turn be submitted, as a number card discarded or built does
                 hasPlayedNumberCard = true;
                 actionManagerScript.hasAnswerInTakeArea = true;
-                actionManagerScript.submitButton.SetActive(true);
-                StartCoroutine(actionManagerScript.DelaySubmitButtonInteractable());
             }
         }
         else if (actionManagerScript.isOverTable && cardController != null && !cardController.wasPlayed)

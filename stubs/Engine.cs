@@ -38,6 +38,12 @@ namespace UnityEngine
 
         // ---- host-facing API ----
 
+        // A call that the scene file gives a button's or toggle's event.
+        public static void AddPersistentCall(Events.UnityEventBase unityEvent, Object target, string method, object argument = null)
+        {
+            unityEvent.persistentCalls.Add((target, method, argument));
+        }
+
         public static void Boot(params Assembly[] assemblies)
         {
             SynchronizationContext.SetSynchronizationContext(context);

@@ -12,8 +12,19 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         internal readonly List<Delegate> listeners = new List<Delegate>();
+        // The calls a scene file holds (target, method, argument); Invoke makes them after the listeners.
+        internal readonly List<(Object target, string method, object argument)> persistentCalls = new List<(Object, string, object)>();
 
         public void RemoveAllListeners() => listeners.Clear();
+        public int GetPersistentEventCount() => persistentCalls.Count;
+        public Object GetPersistentTarget(int index) => persistentCalls[index].target;
+        public string GetPersistentMethodName(int index) => persistentCalls[index].method;
+
+        protected void InvokePersistentCalls()
+        {
+            foreach (var (target, method, argument) in persistentCalls.ToArray())
+                target.GetType().GetMethod(method).Invoke(target, argument == null ? null : new[] { argument });
+        }
 
         // A copy for Instantiate: listeners on objects inside the copied hierarchy point at the copies.
         internal UnityEventBase CopyFor(Func<object, object> remap)
@@ -24,6 +35,8 @@ namespace UnityEngine.Events
                 object target = remap(d.Target);
                 copy.listeners.Add(ReferenceEquals(target, d.Target) ? d : Delegate.CreateDelegate(d.GetType(), target, d.Method));
             }
+            foreach (var (target, method, argument) in persistentCalls)
+                copy.persistentCalls.Add(((Object)remap(target), method, argument));
             return copy;
         }
     }
@@ -35,6 +48,7 @@ namespace UnityEngine.Events
         public void Invoke()
         {
             foreach (UnityAction call in listeners.ToArray()) call();
+            InvokePersistentCalls();
         }
     }
 
@@ -45,6 +59,7 @@ namespace UnityEngine.Events
         public void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> call in listeners.ToArray()) call(arg0);
+            InvokePersistentCalls();
         }
     }
 }

@@ -12,4 +12,19 @@ public class BootTests : GameTest
         Assert.Equal("10 / 10", Field<TextMeshProUGUI>(Get<GuestSessionManager>(), "currentTriesText").text);
         AssertNoErrors();
     }
+
+    [Fact]
+    public void CommandsDoOnlyWhatAPlayerCanDoOnTheScreen()
+    {
+        PlayerPrefs.SetInt("availableTries", 0);
+        Run("load Login", "set GuestSessionManager.availableTries 10", "set ServerCommunication.lockMultiplayer true", "click GuestSessionManager.StartGuestSession",
+            "load Solitaire", "click SubscriptionController.ProductSetup", "set StandInStore.approveNext 1", "click SubscriptionController.BuySubscription");
+
+        Assert.Equal("Login", SceneController.GetLoadedScene());
+        Assert.Equal(0, Field<int>(Get<GuestSessionManager>(), "availableTries"));
+        Assert.False(ServerCommunication.lockMultiplayer);
+        Assert.True(Logged("GuestSessionManager.StartGuestSession: its button is hidden or not interactable"));
+        Assert.Equal(Application.identifier.ToLower() + ".annual_subscription", Get<SubscriptionController>().annualSubscriptionProductId);
+        Assert.StartsWith("Purchase failed", Field<TextMeshProUGUI>(Get<SubscriptionController>(), "resultMessage").text);
+    }
 }

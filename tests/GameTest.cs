@@ -23,6 +23,7 @@ public abstract class GameTest
         ServerCommunication.initialState = null;
         ServerCommunication.resumingDisconnection = false;
         ServerCommunication.sessionID = "";
+        ServerCommunication.idToken = null;
         ServerCommunication.victoryConditions = "cards";
         host = new Host(null, line => { lock (log) log.Add(line); });
     }

@@ -69,25 +69,28 @@ public class MenuTests : GameTest
 
             Run("click GuestSessionManager.StartGuestSession", "click GuestSessionManager.PlaySolitaire");
             Assert.Equal(("Solitaire", 1), (SceneController.GetLoadedScene(), DataHandler.GetAvailableTries()));
-            Run("load Guest", "set GuestSessionManager.wildcardsToggles.1.isOn true", "set GuestSessionManager.scoringToggles.1.isOn true",
-                "click GuestSessionManager.PlaySolitaire");
+            Run("click CameraTransitionManager.LoadSceneFromSolitaire Guest", "set GuestSessionManager.wildcardsToggles.1.isOn true",
+                "set GuestSessionManager.scoringToggles.1.isOn true", "click GuestSessionManager.PlaySolitaire");
             Assert.Equal(0, DataHandler.GetAvailableTries());
             Assert.True(DataHandler.GetData("multiplicationAndDivision") && DataHandler.GetData("isForPoints") && !DataHandler.GetData("indices"));
 
-            new Host(file, line => { lock (log) log.Add(line); });
-            Run("click GuestSessionManager.ToggleGuestDetailsPoup true");
-            Assert.Equal("0 / 10", Guest<TextMeshProUGUI>("currentTriesText").text);
-            Assert.False(Guest<Button>("startGuestSessionButton").interactable);
-            Run("click GuestSessionManager.StartGuestSession", "click GuestSessionManager.PlaySolitaire");
+            Run("click CameraTransitionManager.LoadSceneFromSolitaire Guest", "click GuestSessionManager.PlaySolitaire");
             Assert.Equal("Guest", SceneController.GetLoadedScene());
             Assert.True(Guest<GameObject>("warningPanel").activeSelf);
-            Assert.Equal(0, DataHandler.GetAvailableTries());
-
             Run("click GuestSessionManager.HideWarningPanel", "click GuestSessionManager.ToggleHamburgerMenu", "click GuestSessionManager.ToggleLogoutPanel true");
             Assert.True(Guest<GameObject>("hamburgerMenuPanel").GetComponent<Animator>().GetBool("isOpen"));
             Assert.True(Guest<GameObject>("logoutPanel").activeSelf);
             Run("click GuestSessionManager.Logout");
             Assert.Equal("Login", SceneController.GetLoadedScene());
+
+            // After a restart the start button stays shut
+            new Host(file, line => { lock (log) log.Add(line); });
+            Run("click GuestSessionManager.ToggleGuestDetailsPoup true");
+            Assert.Equal("0 / 10", Guest<TextMeshProUGUI>("currentTriesText").text);
+            Assert.False(Guest<Button>("startGuestSessionButton").interactable);
+            Run("click GuestSessionManager.StartGuestSession");
+            Assert.Equal("Login", SceneController.GetLoadedScene());
+            Assert.Equal(0, DataHandler.GetAvailableTries());
             AssertNoErrors();
         }
         finally
@@ -109,8 +112,9 @@ public class MenuTests : GameTest
         Assert.True(Scoring[1].isOn && !Scoring[0].isOn && Sent("getLastPlayedLevels") != null);
         Assert.True(Panel("updateVersionPanel").activeSelf && !Panel("accountButton").activeSelf);
         Assert.False(Field<Button>(Menu, "singlePlayerButton").interactable || Field<Button>(Menu, "multiplayerButton").interactable);
-        Run("click MainMenuManager.RedirectToUpdatePage");
+        Run("click MainMenuManager.RedirectToUpdatePage", "click MainMenuManager.ShowMutiplayerModePanel");
         Assert.True(Logged("OpenURL: https://www.cardgame.example/app/package-download/"));
+        Assert.False(Panel("multiplayerModeSelectionPanel").activeSelf);
 
         Run("server {\"messageType\":\"connected\",\"data\":{\"isStudent\":false,\"lockMultiplayer\":true,\"hasValidVersion\":true}}", "load MainMenu",
             "server {\"messageType\":\"getLastPlayedLevels\",\"data\":{\"victoryConditions\":\"points\",\"multAndDiv\":true}}",
@@ -153,8 +157,9 @@ public class MenuTests : GameTest
         Run("click MainMenuManager.CancelRandomGameSearch");
         Assert.NotNull(Sent("cancelSearch"));
 
-        Run("set MainMenuManager.randomGameToggle.isOn false", "click MainMenuManager.HostGame",
+        Run("set MainMenuManager.randomGameToggle.isOn false", "click MainMenuManager.HostGameToggleValueChanged", "click MainMenuManager.HostGame",
             "server {\"messageType\":\"createGame\",\"data\":{\"code\":4321}}");
+        Assert.NotNull(Sent("createGame"));
         Assert.Equal("Wildcard 1", Field<Toggle>(Menu, "additionToggle").GetComponent<RawImage>().texture.name);
         Assert.Contains("4321", Panel("hostGameWaitingPanel").GetComponentInChildren<TextMeshProUGUI>().text);
         Run("click MainMenuManager.CancelHostGame");
@@ -203,11 +208,12 @@ public class MenuTests : GameTest
         Run("server {\"messageType\":\"invitationReceived\",\"data\":{\"opponentUID\":\"b2\",\"opponentName\":\"Bob\",\"subtraction\":true,\"victoryConditions\":\"cards\"}}");
         Assert.Equal((true, false, true), (Wildcards[0].isOn, Wildcards[0].interactable, Scoring[0].isOn));
         Assert.True(Panel("acceptInvitationButton").activeSelf && Panel("declineInvitationButton").activeSelf);
-        Run("click MainMenuManager.AcceptInvitation");
-        JToken accepted = Sent("invitationAccepted");
-        Assert.Equal(("b2", "cards"), ((string)accepted["receiver_uid"], (string)accepted["victoryConditions"]));
         Run("click MainMenuManager.DeclineInvitation");
         Assert.Equal("b2", (string)Sent("invitationDeclined", 2)["sender_uid"]);
+        Run("server {\"messageType\":\"invitationReceived\",\"data\":{\"opponentUID\":\"b2\",\"opponentName\":\"Bob\",\"victoryConditions\":\"cards\"}}",
+            "click MainMenuManager.AcceptInvitation");
+        JToken accepted = Sent("invitationAccepted");
+        Assert.Equal(("b2", "cards"), ((string)accepted["receiver_uid"], (string)accepted["victoryConditions"]));
 
         Run("server {\"messageType\":\"invitationDeclined\",\"data\":{}}");
         Assert.Equal("Invitation cancelled", Text(Menu, "errorMessage"));

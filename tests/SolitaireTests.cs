@@ -9,9 +9,18 @@ public class SolitaireTests : GameTest
     private const int Plus = 40, Minus = 42, Times = 44, Divide = 46, Half = 48, TwoThirds = 51, Squared = 53, Cubed = 54;
     private static int Red(int value) => value - 1;
 
+    /// <summary>A guest's try, the game's own way to the table, with the choices made on the guest's menu.</summary>
+    private void PlayAsGuest(params string[] choices)
+    {
+        Run("click GuestSessionManager.ToggleGuestDetailsPoup true", "click GuestSessionManager.StartGuestSession");
+        Run(choices);
+        Run("click GuestSessionManager.PlaySolitaire", "wait 1.5");
+    }
+
     private void StartWith(params int[] hand)
     {
-        Run("load Solitaire");
+        if (SceneController.GetLoadedScene() != "Solitaire")
+            PlayAsGuest();
         Transform playerHand = Area("Player Hand");
         for (int i = playerHand.childCount - 1; i >= 0; i--)
         {
@@ -37,8 +46,7 @@ public class SolitaireTests : GameTest
     [Fact]
     public void GuestStartsSolitaireWithFiveCardsOfTheChosenCategories()
     {
-        Run("click GuestSessionManager.StartGuestSession", "set GuestSessionManager.wildcardsToggles.0.isOn true",
-            "click GuestSessionManager.PlaySolitaire", "wait 2");
+        PlayAsGuest("set GuestSessionManager.wildcardsToggles.0.isOn true");
 
         Assert.Equal("Solitaire", SceneController.GetLoadedScene());
         Assert.Equal(5, Hand().Length);
@@ -227,27 +235,30 @@ public class SolitaireTests : GameTest
     [Fact]
     public void EndTurnRefillsTheHandAndTheGameEndsWhenDeckAndCentreAreEmpty()
     {
-        Run("load Solitaire");
+        ConnectToServer();
+        PlayAsGuest();
         int deck = Get<DeckManager>().deck.Count;
-        Run("drag hand 0 table", "click ActionManager.Commit", "wait 1");
+        int number = System.Array.FindIndex(Hand(), id => Get<PlayerManager>().GetCard(id).GetComponent<CardController>().card.operation == "");
+        Run($"drag hand {number} table", "click ActionManager.Commit", "wait 1");
         Assert.Equal(5, Hand().Length);
         Assert.Equal(deck - 1, Get<DeckManager>().deck.Count);
 
-        StartWith(Red(3), Red(3));
-        Run("drag hand 0 table", "click ActionManager.Commit", "wait 1");
+        // The answer to the one stack on the table is the last card
+        StartWith(Red((int)Centre(0).value));
         Run("drag stack 0 take", "drag hand 0 take", "click ActionManager.Commit", "wait 2.5");
 
         GameManager game = Get<GameManager>();
         Assert.True(game.endGamePanel.activeSelf);
         Assert.Equal("cards", game.victoryConditionsText.text);
         Assert.Equal("2", game.myScoreText.text);
+        Run("click ActionManager.EndGame", "wait 1");
+        Assert.Equal("MainMenu", SceneController.GetLoadedScene());
         AssertNoErrors();
     }
 
     [Fact]
     public void PauseRestartAndLeavingUseAGuestTry()
     {
-        Run("click ServerCommunication.ConnectToServer");
         StartWith(Red(4));
         Run("click GameManager.ToggleOptionsMenu", "drag hand 0 table");
         Assert.Equal(0, Area("Centre").childCount);
@@ -258,24 +269,19 @@ public class SolitaireTests : GameTest
         Assert.Equal(0, Area("Centre").childCount);
         Assert.Equal(5, Hand().Length);
 
-        DataHandler.SaveData("isGuest", true);
         DataHandler.SetAvailableTries(2);
         Run("click CameraTransitionManager.LoadSceneFromSolitaire Solitaire", "wait 2");
         Assert.Equal("Solitaire", SceneController.GetLoadedScene());
         Assert.Equal(1, DataHandler.GetAvailableTries());
         Run("click CameraTransitionManager.LoadSceneFromSolitaire Solitaire", "wait 2");
         Assert.Equal("Guest", SceneController.GetLoadedScene());
-
-        DataHandler.SaveData("isGuest", false);
-        Run("load Solitaire", "click ActionManager.EndGame", "wait 2");
-        Assert.Equal("MainMenu", SceneController.GetLoadedScene());
         AssertNoErrors();
     }
 
     [Fact]
     public void StackValueRules()
     {
-        Run("load Solitaire");
+        PlayAsGuest();
         PlayerManager player = Get<PlayerManager>();
         Stack Play(int first, params int[] played)
         {
@@ -307,8 +313,7 @@ public class SolitaireTests : GameTest
     [Fact]
     public void FractionsFollowTheirNumeratorIntoTheDeck()
     {
-        DataHandler.SaveData("complexFraction", true);
-        Run("load Solitaire");
+        PlayAsGuest("set GuestSessionManager.wildcardsToggles.3.isOn true");
 
         PlayerManager player = Get<PlayerManager>();
         string[] fractions = Hand().Concat(Get<DeckManager>().deck).Select(id => player.GetCard(id).name).Where(n => n.Contains("--")).OrderBy(n => n).ToArray();
@@ -318,7 +323,7 @@ public class SolitaireTests : GameTest
     [Fact]
     public void APointsGameScoresTheTakenNumberCardsValues()
     {
-        DataHandler.SaveData("isForPoints", true);
+        PlayAsGuest("set GuestSessionManager.scoringToggles.1.isOn true");
         StartWith(Red(4), Red(4));
         Run("drag hand 0 table", "click ActionManager.Commit", "wait 1");
         Run("drag stack 0 take", "drag hand 0 take", "click ActionManager.Commit", "wait 2.5");

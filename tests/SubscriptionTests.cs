@@ -93,24 +93,18 @@ public class SubscriptionTests : GameTest
     [Fact]
     public void BackendSignInAndGameVersionPostTheTokenAndReturnTheAnswer()
     {
-        string token = ServerCommunication.idToken;
-        ServerCommunication.idToken = "token-6";
         PlayerPrefs.SetString(PlayerPrefsHandler.EMAIL, "ann@example.com");
-        try
-        {
-            Assert.Null(Await(Communication.SignInWithBackend()).Error);
-            var signIn = Host.Server.Posts.Last(p => p.Path == "/api/token/login");
-            Assert.Equal(("Bearer token-6", Application.version), (signIn.Authorization, signIn.AppVersion));
+        Run("click ServerCommunication.SignInWithBackend");
+        Assert.True(Logged("ServerCommunication.SignInWithBackend returned {\"Error\":[\""));
 
-            Assert.Null(Await(Communication.SetGameVersionOnFirestore()).Error);
-            var version = Host.Server.Posts.Last(p => p.Path == "/api/account/game-version");
-            Assert.Equal(("Bearer token-6", Application.version), (version.Authorization, version.AppVersion));
-            Assert.Equal("ann@example.com", (string)JObject.Parse(version.Body)["email"]);
-        }
-        finally
-        {
-            ServerCommunication.idToken = token;
-        }
+        Run("set ServerCommunication.idToken token-6", "click ServerCommunication.SignInWithBackend", "click ServerCommunication.SetGameVersionOnFirestore");
+        Assert.True(Logged("ServerCommunication.SignInWithBackend returned {\"Error\":null}"));
+        Assert.True(Logged("ServerCommunication.SetGameVersionOnFirestore returned {\"Error\":null}"));
+        var signIn = Host.Server.Posts.Last(p => p.Path == "/api/token/login");
+        Assert.Equal(("Bearer token-6", Application.version), (signIn.Authorization, signIn.AppVersion));
+        var version = Host.Server.Posts.Last(p => p.Path == "/api/account/game-version");
+        Assert.Equal(("Bearer token-6", Application.version), (version.Authorization, version.AppVersion));
+        Assert.Equal("ann@example.com", (string)JObject.Parse(version.Body)["email"]);
         AssertNoErrors();
     }
 
