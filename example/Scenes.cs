@@ -15,23 +15,56 @@ public static class Scenes
     private static GameObject[] cardPrefabs;
     private static GameObject blankCardPrefab, stackPrefab, historyEntryPrefab, detailsPanelPrefab, plusSignPrefab, friendEntryPrefab;
 
-    // The buttons that the scripts show, hide, enable or disable through a field, and the call each
-    // one's onClick holds in the scene: "Script.buttonField Script.Method [argument]"
+    // The calls that the scene files give buttons' events: "[Scene:]Where Script.Method [argument]", where
+    // Where is Script.field for the button that a script shows, hides, enables or disables through that
+    // field, Script.field/ for a button inside the panel of that field, / for one at the top of the scene.
     private static readonly string[] buttonCalls =
     {
         "ActionManager.submitButton ActionManager.Commit", "ActionManager.undoButton ActionManager.UndoAction",
         "ActionManager.popupWarningHideButton ActionManager.HidePopupWarning", "GameManager.popupWarningHideButton GameManager.HidePopupWarningHelper",
-        "ActionManager.popupWarningReturnButton ActionManager.EndGame", "GameManager.endGameButton ActionManager.EndGame",
-        "GameManager.abandonGameButton GameManager.AbandonGame", "GuestSessionManager.startGuestSessionButton GuestSessionManager.StartGuestSession",
-        "MainMenuManager.singlePlayerButton MainMenuManager.ShowSinglePlayerPanel", "MainMenuManager.multiplayerButton MainMenuManager.ShowMutiplayerModePanel",
-        "MainMenuManager.classmatesButton MainMenuManager.FetchFriends class", "MainMenuManager.schoolmatesButton MainMenuManager.FetchFriends school",
-        "MainMenuManager.playRandomButton MainMenuManager.SearchRandomGame", "MainMenuManager.playHostedButton MainMenuManager.HostGame",
-        "MainMenuManager.playBOTButton MainMenuManager.PlayBOT", "MainMenuManager.playSolitaireButton MainMenuManager.PlaySolitaire",
-        "MainMenuManager.inviteButton MainMenuManager.SendInvitation", "MainMenuManager.acceptInvitationButton MainMenuManager.AcceptInvitation",
-        "MainMenuManager.declineInvitationButton MainMenuManager.DeclineInvitation", "MainMenuManager.wildCardSelectionBackButton MainMenuManager.HidePopupPanels",
-        "MainMenuManager.accountButton MainMenuManager.ToggleUserAccountPanel",
+        "ActionManager.popupWarningReturnButton ActionManager.EndGame", "Multiplayer:GameManager.endGameButton ActionManager.EndGame",
+        "Solitaire:GameManager.endGameButton CameraTransitionManager.LoadSceneFromSolitaire MainMenu",
+        "GameManager.abandonGameButton GameManager.AbandonGame", "GameManager.promptAbandonGameConfirmPanel/ GameManager.PromptAbandonGameConfirm",
+        "GameManager.promptAbandonGameConfirmPanel/ GameManager.PromptAbandonGameCancel", "/ GameManager.ToggleOptionsMenu",
+        "Solitaire:GameManager.optionsMenuPanel/ CameraTransitionManager.LoadSceneFromSolitaire MainMenu",
+        "Solitaire:GameManager.optionsMenuPanel/ CameraTransitionManager.LoadSceneFromSolitaire Solitaire",
+        "Login:/ GuestSessionManager.ToggleGuestDetailsPoup true", "GuestSessionManager.guestSessionPopup/ GuestSessionManager.ToggleGuestDetailsPoup false",
+        "GuestSessionManager.startGuestSessionButton GuestSessionManager.StartGuestSession", "/ FirebaseManager.ToggleRegisterPanel",
         "SubscriptionController.openSubscriptionPanelButton SubscriptionController.ToggleSubscriptionPanel",
+        "SubscriptionController.subscriptionPanel/ SubscriptionController.BuySubscription",
         "SubscriptionController.resultReturnButton SubscriptionController.ToggleResultPopup",
+        "Guest:/ GuestSessionManager.ToggleSolitairePanel true", "GuestSessionManager.wildCardSelectionPanel/ GuestSessionManager.ToggleSolitairePanel false",
+        "GuestSessionManager.wildCardSelectionPanel/ GuestSessionManager.PlaySolitaire", "GuestSessionManager.warningPanel/ GuestSessionManager.HideWarningPanel",
+        "Guest:/ GuestSessionManager.ToggleHamburgerMenu", "GuestSessionManager.hamburgerMenuPanel/ GuestSessionManager.ToggleLogoutPanel true",
+        "GuestSessionManager.logoutPanel/ GuestSessionManager.ToggleLogoutPanel false", "GuestSessionManager.logoutPanel/ GuestSessionManager.Logout",
+        "MainMenuManager.singlePlayerButton MainMenuManager.ShowSinglePlayerPanel", "/ MainMenuManager.ShowSolitairePanel",
+        "MainMenuManager.multiplayerButton MainMenuManager.ShowMutiplayerModePanel", "MainMenuManager.getMatchedPanel/ MainMenuManager.SelectMultiplayerMode Multiplayer",
+        "MainMenuManager.classmatesButton MainMenuManager.FetchFriends class", "MainMenuManager.schoolmatesButton MainMenuManager.FetchFriends school",
+        "CarouselPicker.confirmationScreen/ MainMenuManager.SearchMatch cards", "CarouselPicker.confirmationScreen/ MainMenuManager.SearchMatch points",
+        "CarouselPicker.confirmationScreen/ CarouselPicker.CloseConfirmationScreen", "MainMenuManager.searchingMatchPanel/ MainMenuManager.CancelSearch",
+        "MainMenuManager.playRandomButton MainMenuManager.SearchRandomGame", "MainMenuManager.randomGameWaitingPanel/ MainMenuManager.CancelRandomGameSearch",
+        "MainMenuManager.playHostedButton MainMenuManager.HostGame", "MainMenuManager.hostGameWaitingPanel/ MainMenuManager.CancelHostGame",
+        "MainMenuManager.invitationSettingsPanel/ MainMenuManager.ToggleGameCodeInputArea true",
+        "MainMenuManager.joinGameCodeArea/ MainMenuManager.ToggleGameCodeInputArea false", "MainMenuManager.joinGameCodeArea/ MainMenuManager.JoinGameWithCode",
+        "MainMenuManager.joinGameWithCodeErrorPanel/ MainMenuManager.CloseJoinGameWithCodeErrorPanel",
+        "MainMenuManager.playBOTButton MainMenuManager.PlayBOT", "MainMenuManager.playSolitaireButton MainMenuManager.PlaySolitaire",
+        "MainMenuManager.inviteButton MainMenuManager.SendInvitation", "MainMenuManager.cancelWaitingResponseInvite MainMenuManager.CancelInvitation",
+        "MainMenuManager.acceptInvitationButton MainMenuManager.AcceptInvitation", "MainMenuManager.declineInvitationButton MainMenuManager.DeclineInvitation",
+        "/ MainMenuManager.DisplayResumePanel", "MainMenuManager.resumeGamePanel/ MainMenuManager.AcceptResumeGame",
+        "MainMenuManager.resumeGamePanel/ MainMenuManager.DisplayPromptConfirmCancelResume",
+        "MainMenuManager.confirmCancelResumeGamePanel/ MainMenuManager.HidePromptConfirmCancelResume",
+        "MainMenuManager.confirmCancelResumeGamePanel/ MainMenuManager.ConfirmCancelResumeGame",
+        "MainMenuManager.wildCardSelectionBackButton MainMenuManager.HidePopupPanels", "MainMenuManager.errorPanel/ MainMenuManager.HidePopupPanels",
+        "MainMenuManager.logoutPanel/ MainMenuManager.HidePopupPanels", "MainMenuManager.levelSelectionPanel/ MainMenuManager.HidePopupPanels",
+        "MainMenuManager.multiplayerModeSelectionPanel/ MainMenuManager.HidePopupPanels", "MainMenuManager.wildCardSelectionPanel/ MainMenuManager.SaveConfig",
+        "MainMenuManager.updateVersionPanel/ MainMenuManager.RedirectToUpdatePage", "/ MainMenuManager.ToggleHamburgerMen",
+        "MainMenuManager.hamburgerMenuPanel/ MainMenuManager.ShowLogoutPanel", "MainMenuManager.logoutPanel/ MainMenuManager.Logout",
+        "MainMenuManager.accountButton MainMenuManager.ToggleUserAccountPanel",
+        "MainMenuManager.userAccountPanel/ MainMenuManager.CancelSubscriptionConfirmationPrompt", "MainMenuManager.userAccountPanel/ MainMenuManager.DeleteAccountConfirmationPrompt",
+        "MainMenuManager.cancelSubscriptionConfirmationPrompt/ MainMenuManager.CancelSubscription true",
+        "MainMenuManager.cancelSubscriptionConfirmationPrompt/ MainMenuManager.CancelSubscription false",
+        "MainMenuManager.deleteAccountConfirmationPrompt/ MainMenuManager.DeleteAccount true",
+        "MainMenuManager.deleteAccountConfirmationPrompt/ MainMenuManager.DeleteAccount false",
     };
 
     public static void Register()
@@ -115,7 +148,9 @@ public static class Scenes
         Add<TextMeshProUGUI>("Result Message", resultPopup);
         Obj("Result Spinner", resultPopup, false);
         Obj("Result Return Button", resultPopup, false, typeof(Button));
-        Wire();
+        // The guest's menu is a scene of its own
+        Wire("GuestSessionManager.wildcardsToggles", "GuestSessionManager.scoringToggles", "GuestSessionManager.wildCardSelectionPanel",
+            "GuestSessionManager.hamburgerMenuPanel", "GuestSessionManager.logoutPanel", "GuestSessionManager.warningPanel");
     }
 
     private static void BuildGuest()
@@ -123,10 +158,16 @@ public static class Scenes
         Add<CameraTransitionManager>("Camera Transitions");
         GuestSessionManager guest = Add<GuestSessionManager>("Guest Session Manager");
         SetField(guest, "maxTries", 10);
+        // The solitaire settings sit in the panel that ToggleSolitairePanel opens
+        Transform panel = Obj("Wild Card Selection Panel", null, false).transform;
         SetField(guest, "wildcardsToggles", WildcardToggles());
         SetField(guest, "scoringToggles", ScoringToggles());
+        foreach (Toggle toggle in Engine.AllObjects().Select(o => o.GetComponent<Toggle>()).Where(t => t != null))
+        {
+            toggle.transform.SetParent(panel, false);
+        }
         Hamburger();
-        Wire();
+        Wire("GuestSessionManager.guestSessionPopup", "GuestSessionManager.startGuestSessionButton", "GuestSessionManager.currentTriesText");
     }
 
     private static void BuildMainMenu()
@@ -144,23 +185,38 @@ public static class Scenes
             Obj(name);
         }
         Add<TextMeshProUGUI>("Host Game Waiting Text", Obj("Host Game Waiting Panel", null, false).transform);
+        Add<TextMeshProUGUI>("Error Message", Obj("Error Panel", null, false).transform);
+        // The game type toggles: each one's event carries the call that shows its play button
+        Transform inviterArea = Obj("Public Inviter Area", null, false).transform;
+        ToggleGroup gameTypes = Add<ToggleGroup>("Game Type Toggle Group", inviterArea);
+        foreach (string type in new[] { "Random", "Host", "Join" })
+        {
+            Toggle toggle = Add<Toggle>(type + " Game Toggle", inviterArea);
+            toggle.group = gameTypes;
+            Engine.AddPersistentCall(toggle.onValueChanged, menu, type + "GameToggleValueChanged");
+        }
 
         FriendsListManager friends = Add<FriendsListManager>("Friends List Manager");
         SetField(friends, "friendEntryPrefab", friendEntryPrefab);
 
-        // The level carousel: six levels 600 apart under a picker at the centre
+        // The level selection: six levels 600 apart under a picker at the centre, each one a button
+        // for its level, and the confirmation screen
+        Transform levelSelection = Obj("Level Selection Panel", null, false).transform;
         GameObject panel = new GameObject("Level Carousel Panel", typeof(RectTransform));
+        panel.transform.SetParent(levelSelection, false);
         CarouselPicker picker = panel.AddComponent<CarouselPicker>();
         SetField(picker, "levelImages", Enumerable.Range(1, 6).Select(i => new Sprite { name = "Level " + i }).ToArray());
         for (int i = 0; i < 6; i++)
         {
-            GameObject item = Obj("Level " + (i + 1), panel.transform, true, typeof(CarouselItem), typeof(Outline));
+            GameObject item = Obj("Level " + (i + 1), panel.transform, true, typeof(CarouselItem), typeof(Outline), typeof(Button));
             item.transform.localPosition = new Vector3(600f * i - 1500f, 0, 0);
             item.GetComponent<Outline>().enabled = false;
             SetField(item.GetComponent<CarouselItem>(), "outlineEffect", item.GetComponent<Outline>());
+            Engine.AddPersistentCall(item.GetComponent<Button>().onClick, picker, "OpenConfirmationScreen", i + 1);
         }
         ((RectTransform)panel.transform).anchoredPosition = new Vector2(1500f, 0);
-        Obj("Carousel Picker", null, true, typeof(Collider2D));
+        Obj("Carousel Picker", levelSelection, true, typeof(Collider2D));
+        Obj("Confirmation Screen", levelSelection, false);
         Wire();
     }
 
@@ -302,7 +358,7 @@ public static class Scenes
         GameObject popup = Obj(name, null, true, typeof(DestroyPopup));
         Add<TextMeshProUGUI>("Message", popup.transform).text = "Please wait...";
         Obj("Spinner", popup.transform);
-        Obj("Button", popup.transform, false, typeof(Button));
+        Engine.AddPersistentCall(Obj("Button", popup.transform, false, typeof(Button)).GetComponent<Button>().onClick, popup.GetComponent<DestroyPopup>(), "DestroyThisPopup");
         return popup;
     }
 
@@ -362,14 +418,20 @@ public static class Scenes
             }
         }
 
-        foreach (string[] call in buttonCalls.Select(c => c.Split(' ', '.')))
+        foreach (string[] words in buttonCalls.Select(c => c.Split(' ')))
         {
-            Component owner = ScriptOfType(call[0]), target = ScriptOfType(call[2]);
-            if (owner == null || target == null)
+            string[] where = words[0].Split(':');
+            if (where.Length > 1 && where[0] != SceneController.GetLoadedScene())
                 continue;
-            object field = Host.FieldOf(owner.GetType(), call[1]).GetValue(owner);
-            GameObject button = field as GameObject ?? ((Component)field).gameObject;
-            Engine.AddPersistentCall((button.GetComponent<Button>() ?? button.AddComponent<Button>()).onClick, target, call[3], call.Length > 4 ? call[4] : null);
+            string[] place = where[where.Length - 1].TrimEnd('/').Split('.'), call = words[1].Split('.');
+            Component target = ScriptOfType(call[0]), owner = place.Length > 1 ? ScriptOfType(place[0]) : null;
+            object field = owner == null ? null : Host.FieldOf(owner.GetType(), place[1]).GetValue(owner);
+            GameObject holder = field as GameObject ?? (field as Component)?.gameObject;
+            if (target == null || (place.Length > 1 && holder == null))
+                continue;
+            GameObject button = words[0].EndsWith("/") ? Obj(string.Join(" ", words.Skip(1)) + " Button", holder?.transform) : holder;
+            Type parameter = target.GetType().GetMethods().First(m => m.Name == call[1]).GetParameters().FirstOrDefault()?.ParameterType;
+            Engine.AddPersistentCall((button.GetComponent<Button>() ?? button.AddComponent<Button>()).onClick, target, call[1], words.Length > 2 ? Host.Convert(words[2], parameter) : null);
         }
     }
 

@@ -172,6 +172,8 @@ public class ServerCommunication : MonoBehaviour
             // isStudent is persisted so it is available before the next "connected" message
             // arrives.
             PlayerPrefsHandler.SaveData("isStudent", isStudent);
+            // Only a signed-in player connects: no longer a guest
+            PlayerPrefsHandler.SaveData("isGuest", false);
         }
         else if (serverMessage.messageType.Equals("matchFound"))
         {

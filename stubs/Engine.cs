@@ -44,6 +44,12 @@ namespace UnityEngine
             unityEvent.persistentCalls.Add((target, method, argument));
         }
 
+        // What an event calls: its listeners (no argument), then the scene file's calls.
+        public static IEnumerable<(Object target, string method, object argument)> Calls(Events.UnityEventBase unityEvent)
+        {
+            return unityEvent.listeners.Select(d => (d.Target as Object, d.Method.Name, (object)null)).Concat(unityEvent.persistentCalls);
+        }
+
         public static void Boot(params Assembly[] assemblies)
         {
             SynchronizationContext.SetSynchronizationContext(context);

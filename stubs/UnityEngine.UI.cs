@@ -16,9 +16,6 @@ namespace UnityEngine.Events
         internal readonly List<(Object target, string method, object argument)> persistentCalls = new List<(Object, string, object)>();
 
         public void RemoveAllListeners() => listeners.Clear();
-        public int GetPersistentEventCount() => persistentCalls.Count;
-        public Object GetPersistentTarget(int index) => persistentCalls[index].target;
-        public string GetPersistentMethodName(int index) => persistentCalls[index].method;
 
         protected void InvokePersistentCalls()
         {

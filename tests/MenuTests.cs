@@ -67,14 +67,16 @@ public class MenuTests : GameTest
             Assert.Equal("2 / 10", Guest<TextMeshProUGUI>("currentTriesText").text);
             Assert.True(Guest<GameObject>("guestSessionPopup").activeSelf);
 
-            Run("click GuestSessionManager.StartGuestSession", "click GuestSessionManager.PlaySolitaire");
+            string[] leaveAndOpen = { "click GameManager.ToggleOptionsMenu", "click CameraTransitionManager.LoadSceneFromSolitaire MainMenu", "click GuestSessionManager.ToggleSolitairePanel true" };
+            Run("click GuestSessionManager.StartGuestSession", "click GuestSessionManager.ToggleSolitairePanel true", "click GuestSessionManager.PlaySolitaire");
             Assert.Equal(("Solitaire", 1), (SceneController.GetLoadedScene(), DataHandler.GetAvailableTries()));
-            Run("click CameraTransitionManager.LoadSceneFromSolitaire Guest", "set GuestSessionManager.wildcardsToggles.1.isOn true",
-                "set GuestSessionManager.scoringToggles.1.isOn true", "click GuestSessionManager.PlaySolitaire");
+            Run(leaveAndOpen);
+            Run("set GuestSessionManager.wildcardsToggles.1.isOn true", "set GuestSessionManager.scoringToggles.1.isOn true", "click GuestSessionManager.PlaySolitaire");
             Assert.Equal(0, DataHandler.GetAvailableTries());
             Assert.True(DataHandler.GetData("multiplicationAndDivision") && DataHandler.GetData("isForPoints") && !DataHandler.GetData("indices"));
 
-            Run("click CameraTransitionManager.LoadSceneFromSolitaire Guest", "click GuestSessionManager.PlaySolitaire");
+            Run(leaveAndOpen);
+            Run("click GuestSessionManager.PlaySolitaire");
             Assert.Equal("Guest", SceneController.GetLoadedScene());
             Assert.True(Guest<GameObject>("warningPanel").activeSelf);
             Run("click GuestSessionManager.HideWarningPanel", "click GuestSessionManager.ToggleHamburgerMenu", "click GuestSessionManager.ToggleLogoutPanel true");
@@ -157,7 +159,7 @@ public class MenuTests : GameTest
         Run("click MainMenuManager.CancelRandomGameSearch");
         Assert.NotNull(Sent("cancelSearch"));
 
-        Run("set MainMenuManager.randomGameToggle.isOn false", "click MainMenuManager.HostGameToggleValueChanged", "click MainMenuManager.HostGame",
+        Run("set Toggle[HostGameToggle].isOn true", "click MainMenuManager.HostGame",
             "server {\"messageType\":\"createGame\",\"data\":{\"code\":4321}}");
         Assert.NotNull(Sent("createGame"));
         Assert.Equal("Wildcard 1", Field<Toggle>(Menu, "additionToggle").GetComponent<RawImage>().texture.name);
@@ -243,6 +245,14 @@ public class MenuTests : GameTest
         Run("server {\"messageType\":\"cancelExistingGame\",\"data\":{}}");
         Assert.Equal("The other player cancelled the game.", Text(Menu, "errorMessage"));
         Assert.Equal("", ServerCommunication.sessionID);
+
+        // Panels that only HidePopupPanels closes each hold a button that carries it
+        Run("click MainMenuManager.HidePopupPanels");
+        Assert.False(Panel("errorPanel").activeSelf);
+        Run("click MainMenuManager.ShowLogoutPanel", "click MainMenuManager.HidePopupPanels");
+        Assert.False(Panel("logoutPanel").activeSelf);
+        Run("click MainMenuManager.SelectMultiplayerMode Multiplayer", "click MainMenuManager.HidePopupPanels");
+        Assert.False(Panel("levelSelectionPanel").activeSelf);
         AssertNoErrors();
     }
 
@@ -257,7 +267,7 @@ public class MenuTests : GameTest
         int posts = Host.Server.Posts.Count;
         Run("click MainMenuManager.CancelSubscription false");
         Assert.False(Panel("cancelSubscriptionConfirmationPrompt").activeSelf);
-        Run("click MainMenuManager.CancelSubscription true");
+        Run("click MainMenuManager.CancelSubscriptionConfirmationPrompt", "click MainMenuManager.CancelSubscription true");
         TextMeshProUGUI message = Get<DestroyPopup>().GetComponentInChildren<TextMeshProUGUI>();
         Assert.True(Engine.RunUntil(() => message.text != "Please wait..."));
         Assert.Equal("Unauthorized: no token", message.text);
@@ -267,7 +277,7 @@ public class MenuTests : GameTest
         Run("click DestroyPopup.DestroyThisPopup");
         Assert.Null(GameObject.Find("Cancel Subscription Popup(Clone)"));
 
-        Run("set ServerCommunication.idToken tok", "click MainMenuManager.DeleteAccount true");
+        Run("set ServerCommunication.idToken tok", "click MainMenuManager.DeleteAccountConfirmationPrompt", "click MainMenuManager.DeleteAccount true");
         message = Get<DestroyPopup>().GetComponentInChildren<TextMeshProUGUI>();
         Assert.True(Engine.RunUntil(() => SceneController.GetLoadedScene() == "Login"));
         Assert.StartsWith("Your account was deleted", message.text);
@@ -280,7 +290,7 @@ public class MenuTests : GameTest
     public void SaveConfigKeepsTheChoicesAndHidePopupPanelsClosesThemAll()
     {
         ToMenu();
-        Run("set MainMenuManager.wildcardsToggles.3.isOn true", "set MainMenuManager.scoringToggles.1.isOn true", "click MainMenuManager.SaveConfig");
+        Run("click MainMenuManager.ShowSolitairePanel", "set MainMenuManager.wildcardsToggles.3.isOn true", "set MainMenuManager.scoringToggles.1.isOn true", "click MainMenuManager.SaveConfig");
         Assert.True(DataHandler.GetData("complexFraction") && DataHandler.GetData("points") && !DataHandler.GetData("mostCards"));
         Run("load MainMenu");
         Assert.True(Wildcards[3].isOn && Scoring[1].isOn);
@@ -322,9 +332,9 @@ public class MenuTests : GameTest
         ToMenu();
         Run("click MainMenuManager.ShowMutiplayerModePanel", "set MainMenuManager.wildcardsToggles.4.isOn true", "set MainMenuManager.wildcardsToggles.1.isOn false");
         Assert.Equal(new[] { true, false, false, false, false }, Wildcards.Select(t => t.isOn));
-        Run("set MainMenuManager.randomGameToggle.isOn false", "set MainMenuManager.wildcardsToggles.3.isOn true");
+        Run("set Toggle[HostGameToggle].isOn true", "set MainMenuManager.wildcardsToggles.3.isOn true");
         Assert.Equal(new[] { true, false, false, true, false }, Wildcards.Select(t => t.isOn));
-        Run("click MainMenuManager.ShowSinglePlayerPanel", "set MainMenuManager.randomGameToggle.isOn true", "set MainMenuManager.wildcardsToggles.2.isOn true");
+        Run("click MainMenuManager.ShowMutiplayerModePanel", "click MainMenuManager.ShowSinglePlayerPanel", "set MainMenuManager.wildcardsToggles.2.isOn true");
         Assert.False(Wildcards[0].isOn);
         AssertNoErrors();
     }
@@ -334,7 +344,7 @@ public class MenuTests : GameTest
     {
         ToMenu();
         RectTransform panel = Get<CarouselPicker>().GetComponent<RectTransform>();
-        Run("swipe -1400");
+        Run("click MainMenuManager.SelectMultiplayerMode Multiplayer", "swipe -1400");
         Assert.Equal((6, -1500f), (Menu.selectedLevel, panel.anchoredPosition.x));
         Run("swipe 1750");
         Assert.Equal((1, 1500f), (Menu.selectedLevel, panel.anchoredPosition.x));

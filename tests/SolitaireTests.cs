@@ -12,7 +12,7 @@ public class SolitaireTests : GameTest
     /// <summary>A guest's try, the game's own way to the table, with the choices made on the guest's menu.</summary>
     private void PlayAsGuest(params string[] choices)
     {
-        Run("click GuestSessionManager.ToggleGuestDetailsPoup true", "click GuestSessionManager.StartGuestSession");
+        Run("click GuestSessionManager.ToggleGuestDetailsPoup true", "click GuestSessionManager.StartGuestSession", "click GuestSessionManager.ToggleSolitairePanel true");
         Run(choices);
         Run("click GuestSessionManager.PlaySolitaire", "wait 1.5");
     }
@@ -251,13 +251,14 @@ public class SolitaireTests : GameTest
         Assert.True(game.endGamePanel.activeSelf);
         Assert.Equal("cards", game.victoryConditionsText.text);
         Assert.Equal("2", game.myScoreText.text);
-        Run("click ActionManager.EndGame", "wait 1");
-        Assert.Equal("MainMenu", SceneController.GetLoadedScene());
+        // A guest's finished game leads back to the guest's menu
+        Run("click CameraTransitionManager.LoadSceneFromSolitaire MainMenu", "wait 1");
+        Assert.Equal("Guest", SceneController.GetLoadedScene());
         AssertNoErrors();
     }
 
     [Fact]
-    public void PauseRestartAndLeavingUseAGuestTry()
+    public void PauseReplayAndLeaveUseATryOnlyForAGuest()
     {
         StartWith(Red(4));
         Run("click GameManager.ToggleOptionsMenu", "drag hand 0 table");
@@ -265,16 +266,24 @@ public class SolitaireTests : GameTest
         Run("click GameManager.ToggleOptionsMenu", "drag hand 0 table");
         Assert.Equal(1, Area("Centre").childCount);
 
-        Run("click ActionManager.RestartGame Solitaire", "wait 1");
-        Assert.Equal(0, Area("Centre").childCount);
-        Assert.Equal(5, Hand().Length);
-
+        const string replay = "click CameraTransitionManager.LoadSceneFromSolitaire Solitaire";
+        // No button restarts the table without the try check
+        Run("click ActionManager.RestartGame Solitaire");
+        Assert.True(Logged("ActionManager.RestartGame Solitaire: no shown and interactable button of the scene carries it"));
         DataHandler.SetAvailableTries(2);
-        Run("click CameraTransitionManager.LoadSceneFromSolitaire Solitaire", "wait 2");
-        Assert.Equal("Solitaire", SceneController.GetLoadedScene());
-        Assert.Equal(1, DataHandler.GetAvailableTries());
-        Run("click CameraTransitionManager.LoadSceneFromSolitaire Solitaire", "wait 2");
+        Run("click GameManager.ToggleOptionsMenu", replay, "wait 2");
+        Assert.Equal(("Solitaire", 1, 0, 5), (SceneController.GetLoadedScene(), DataHandler.GetAvailableTries(), Area("Centre").childCount, Hand().Length));
+        Run("click GameManager.ToggleOptionsMenu", replay, "wait 2");
         Assert.Equal("Guest", SceneController.GetLoadedScene());
+
+        // A player who signs in after a guest's session replays with no try and leaves to the menu
+        Run("click GuestSessionManager.ToggleLogoutPanel true", "click GuestSessionManager.Logout", "wait 1", "set ServerCommunication.playerName Ann");
+        ConnectToServer();
+        Run("server {\"messageType\":\"connected\",\"data\":{\"isStudent\":false,\"lockMultiplayer\":false,\"hasValidVersion\":true}}", "load MainMenu",
+            "click MainMenuManager.ShowSolitairePanel", "click MainMenuManager.PlaySolitaire", "wait 1", "click GameManager.ToggleOptionsMenu", replay, "wait 2");
+        Assert.Equal(("Solitaire", 0), (SceneController.GetLoadedScene(), DataHandler.GetAvailableTries()));
+        Run("click GameManager.ToggleOptionsMenu", "click CameraTransitionManager.LoadSceneFromSolitaire MainMenu", "wait 2");
+        Assert.Equal("MainMenu", SceneController.GetLoadedScene());
         AssertNoErrors();
     }
 

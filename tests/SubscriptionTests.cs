@@ -60,7 +60,7 @@ public class SubscriptionTests : GameTest
     {
         int posts = Host.Server.Posts.Count;
         StandInStore.ApproveNextPurchaseForTest();
-        Run("click SubscriptionController.BuySubscription");
+        Run("click SubscriptionController.ToggleSubscriptionPanel", "click SubscriptionController.BuySubscription");
 
         Assert.True(Logged("Purchase Complete - Product: " + Subscription.annualSubscriptionProductId));
         Assert.StartsWith("Error: ", Text("resultMessage"));
