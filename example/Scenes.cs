@@ -160,9 +160,10 @@ public static class Scenes
         SetField(guest, "maxTries", 10);
         // The solitaire settings sit in the panel that ToggleSolitairePanel opens
         Transform panel = Obj("Wild Card Selection Panel", null, false).transform;
-        SetField(guest, "wildcardsToggles", WildcardToggles());
-        SetField(guest, "scoringToggles", ScoringToggles());
-        foreach (Toggle toggle in Engine.AllObjects().Select(o => o.GetComponent<Toggle>()).Where(t => t != null))
+        Toggle[] wildcards = WildcardToggles(), scoring = ScoringToggles();
+        SetField(guest, "wildcardsToggles", wildcards);
+        SetField(guest, "scoringToggles", scoring);
+        foreach (Toggle toggle in wildcards.Concat(scoring))
         {
             toggle.transform.SetParent(panel, false);
         }
