@@ -147,12 +147,12 @@ public class ActionManager : MonoBehaviour
         }
 
         inHand = true;
-        // If several stacks changed this turn, only the outcome of the last one checked remains in
-        // inHand. With an empty hand and a changed stack, inHand stays true.
+        // The first changed stack with no answer in the hand leaves inHand false. With an empty
+        // hand and a changed stack, inHand stays true.
         foreach (Transform slot in centre.transform) // Check if center stack that changed are still available in player's hand to check for valid bluffing
         {
             Stack stack = slot.GetComponent<Stack>();
-            if (stack.hasChangedThisTurn == true)
+            if (stack.hasChangedThisTurn == true && inHand == true)
             {
                 foreach (Transform handCard in playerHand.transform)
                 {
@@ -325,9 +325,8 @@ public class ActionManager : MonoBehaviour
         {
             selectedStack.transform.SetParent(takeArea.transform);
             Debug.Log(selectedStack.name + " to take stack");
-            // The take area case does not return: execution goes on into the join or build checks
-            // below.
             DelaySubmitButton();
+            return true;
         }
         // Check which action to proceed with, if the selected card is a stack then it can only be a Join
         if (selectedStack.name.Contains("Stack") && otherStack.name.Contains("Stack"))
@@ -772,8 +771,7 @@ public class ActionManager : MonoBehaviour
             movingObject.GetChild(0).GetComponent<Animation>().Play(animation);
         }
 
-        // This moves the manager's own transform, not the moving object.
-        transform.position = targetPos;
+        movingObject.position = targetPos;
         yield return new WaitForSeconds(0.5f);
 
         // Every overlapping move clears the shared flag when it finishes, so the flag can turn
@@ -829,8 +827,9 @@ public class ActionManager : MonoBehaviour
 
         bool removeActionEntry = true;
         // A solo undo of a take-area move keeps the history entry, because AddToTake never adds
-        // one.
-        if (gameManagerScript.currentScene == currentScene.SOLITAIRE && stateManagerScript.GetLastMoveType() == moveType.TO_TAKE_AREA) {
+        // one. In multiplayer the server's reply names the undone move, and only the replies to
+        // moves that added an entry drop it.
+        if (gameManagerScript.currentScene == currentScene.MULTIPLAYER || stateManagerScript.GetLastMoveType() == moveType.TO_TAKE_AREA) {
             removeActionEntry = false;
         }
 

@@ -101,5 +101,8 @@ public class CardController : MonoBehaviour
 
             yield return null;
         }
+
+        transform.localPosition = targetPos;
+        transform.rotation = Quaternion.Euler(targetRotation);
     }
 }

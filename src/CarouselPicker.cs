@@ -46,14 +46,15 @@ public class CarouselPicker : MonoBehaviour
             {
                 if (panel.anchoredPosition.x > snapThresholds[i].Item1)
                 {
-                    StartCoroutine(SmoothSnap(i));
+                    StartCoroutine("SmoothSnap", i);
                 }
             }
             else
             {
-                if (panel.anchoredPosition.x > snapThresholds[i].Item1 && panel.anchoredPosition.x < snapThresholds[i].Item2)
+                // The last item also takes the panel dragged past it
+                if ((panel.anchoredPosition.x > snapThresholds[i].Item1 || i == snapThresholds.Count - 1) && panel.anchoredPosition.x < snapThresholds[i].Item2)
                 {
-                    StartCoroutine(SmoothSnap(i));
+                    StartCoroutine("SmoothSnap", i);
                 }
             }
         }
@@ -111,6 +112,6 @@ public class CarouselPicker : MonoBehaviour
     IEnumerator DelaySmoothSnap(int level){
         StopCoroutine("SmoothSnap");
         yield return new WaitForSeconds(0.1f);
-        StartCoroutine(SmoothSnap(level));
+        StartCoroutine("SmoothSnap", level);
     }
 }

@@ -217,7 +217,7 @@ public class GameManager : MonoBehaviour
         }
 
         // wait until animation is finish before returning card to standard position
-        yield return new WaitUntil(() => !card.GetComponent<Animation>().isPlaying); 
+        yield return new WaitUntil(() => !card.GetChild(0).GetComponent<Animation>().isPlaying); 
         card.localPosition = Vector3.zero;
     }
 

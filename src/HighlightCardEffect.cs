@@ -11,16 +11,22 @@ public class HighlightCardEffect : MonoBehaviour
         effectRenderer = GetComponent<Renderer>();
         // A material copy per highlight keeps fades from changing other objects sharing the same
         // material.
-        effectRenderer.material = new Material(effectRenderer.material);
+        effectRenderer.material = new Material(effectRenderer.sharedMaterial);
     }
 
     void OnEnable()
     {
-        StartCoroutine(FadeIn());
+        StartCoroutine("FadeIn");
+    }
+
+    void OnDestroy()
+    {
+        Destroy(effectRenderer.material);
     }
 
     public void DisableHighlight()
     {
+        StopCoroutine("FadeIn");
         StartCoroutine(FadeOut());
     }
 

@@ -276,6 +276,9 @@ public class MainMenuManager : MonoBehaviour
 
     public void ShowSolitairePanel()
     {
+        // Fix the checkbox textures if the initial panel was multiplayer which displays a different texture.
+        ChangeCheckboxImages(false);
+
         isMultiplayerSelected = false;
         playRandomButton.SetActive(false);
         playHostedButton.SetActive(false);
@@ -490,14 +493,14 @@ public class MainMenuManager : MonoBehaviour
     {
         try
         {
-            // Input that is empty, non-numeric, negative or above uint.MaxValue throws here. The
-            // exception is swallowed, so nothing is sent and no panel opens.
+            // Input that is empty, non-numeric, negative or above uint.MaxValue throws here; nothing
+            // is sent and the join error panel opens, as for a code the server refuses.
             uint code = uint.Parse(gameCodeInput.text);
             serverCommunicationScript.SendMessageToServer("joinGame", new { code = code });
 
             joinGameWaitingPanel.SetActive(true);
         }
-        catch { }
+        catch { DisplayJoinGameWithCodeErrorPanel(); }
     }
 
     public void CancelJoinGameWithCode()

@@ -317,6 +317,7 @@ public class ServerCommunication : MonoBehaviour
             checksum = undoDiscardMessage.checksum;
 
             gameManagerScript.UndoDiscard(undoDiscardMessage);
+            gameManagerScript.actionManagerScript.ClearHistoryEntryList();
 
         }
         else if (serverMessage.messageType.Equals("undoAddToTakeArea"))
@@ -349,6 +350,7 @@ public class ServerCommunication : MonoBehaviour
             checksum = undoJoinMessage.checksum;
 
             gameManagerScript.UndoJoin(undoJoinMessage);
+            gameManagerScript.actionManagerScript.ClearHistoryEntryList();
 
 
         }
@@ -369,6 +371,7 @@ public class ServerCommunication : MonoBehaviour
 
 
             gameManagerScript.UndoBuild(undoBuildMessage);
+            gameManagerScript.actionManagerScript.ClearHistoryEntryList();
 
 
         }

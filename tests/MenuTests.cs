@@ -340,7 +340,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void CarouselSnapsPastTheFirstLevelAndATapOnAnotherLevelMovesThereBeforeConfirming()
+    public void CarouselSnapsPastTheFirstAndLastLevelsAndATapOnAnotherLevelMovesThereBeforeConfirming()
     {
         ToMenu();
         RectTransform panel = Get<CarouselPicker>().GetComponent<RectTransform>();
@@ -348,6 +348,8 @@ public class MenuTests : GameTest
         Assert.Equal((6, -1500f), (Menu.selectedLevel, panel.anchoredPosition.x));
         Run("swipe 1750");
         Assert.Equal((1, 1500f), (Menu.selectedLevel, panel.anchoredPosition.x));
+        Run("swipe -1900");
+        Assert.Equal((6, -1500f), (Menu.selectedLevel, panel.anchoredPosition.x));
         Run("click CarouselPicker.OpenConfirmationScreen 4");
         Assert.Equal((4, -300f), (Menu.selectedLevel, panel.anchoredPosition.x));
         Assert.False(Field<GameObject>(Get<CarouselPicker>(), "confirmationScreen").activeSelf);

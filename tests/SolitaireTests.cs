@@ -142,6 +142,8 @@ public class SolitaireTests : GameTest
         Assert.Equal(2, Area("Win Stack").childCount);
         Assert.Equal(0, Area("Take Area").childCount);
         Assert.True(Area("Win Stack").GetChild(0).GetComponent<CardController>().isInWinStack);
+        // Each card lands on the pile face down
+        Assert.Equal((0.03f, 180f), (Area("Win Stack").GetChild(1).localPosition.y, Area("Win Stack").GetChild(1).rotation.eulerAngles.z));
         Assert.Equal(2, Get<ScoreManager>().totalCardsInWinPile);
         Assert.Equal(6, Get<ScoreManager>().totalPoints);
         Assert.Equal("2", Get<GameManager>().playerScore.text);
@@ -185,6 +187,11 @@ public class SolitaireTests : GameTest
         Run("click ActionManager.HidePopupWarning", "click ActionManager.UndoAction", "wait 1", "click ActionManager.UndoAction", "wait 1");
         Assert.Equal(before, Centre(0).value);
         Assert.Equal(3, Hand().Length);
+
+        // Two stacks built: the answer to the last one doesn't cover the first
+        StartWith(Squared, Red(2), Red(7));
+        Run("drag hand 0 stack 0", "drag hand 0 stack 1", "wait 0.5", "click ActionManager.Commit");
+        Assert.StartsWith("You don't have the answer in your hand!", Popup());
         AssertNoErrors();
     }
 
