@@ -223,7 +223,7 @@ public class ActionManager : MonoBehaviour
         if (gameManagerScript.currentScene == currentScene.MULTIPLAYER) {
             // The whole turn's history lists go to the opponent before AddHistoryEntry clears them
             // after its delay.
-            serverCommunicationScript.SendMessageToServer("endTurn", new d<string, List<string>, List<List<string>>>(ServerCommunication.playerName, actionsList, detailsList));
+            serverCommunicationScript.SendMessageToServer("endTurn", new { playerName = ServerCommunication.playerName, actions = actionsList, details = detailsList });
         } else { // Solitaire
             EndSolitaireTurn();
             // In solo mode the game ends once both the deck and the centre table are empty.

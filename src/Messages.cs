@@ -277,25 +277,6 @@ public class HistoryEntryMessage
     public List<List<string>> details;
 }
 
-/// <summary>
-/// The endTurn data: the player's name and the turn's history, named as HistoryEntryMessage's
-/// fields so the opponent can read it as one.
-/// </summary>
-[System.Serializable]
-public class d<T1, T2, T3>
-{
-    public T1 playerName;
-    public T2 actions;
-    public T3 details;
-
-    public d(T1 playerName, T2 actions, T3 details)
-    {
-        this.playerName = playerName;
-        this.actions = actions;
-        this.details = details;
-    }
-}
-
 [System.Serializable]
 public class CancelSubscriptionRequestData
 {
