@@ -11,7 +11,7 @@ public class CarouselPicker : MonoBehaviour
     [SerializeField] private float duration = 0.15f;
 
     private float[] snapPositions = new float[]{1500f, 900f, 300f, -300f, -900f, -1500f};
-    private List<(float, float, float)> snapThresholds = new List<(float, float, float)>();
+    private List<(float left, float right, float position)> snapThresholds = new List<(float left, float right, float position)>();
 
     [SerializeField]
     private MainMenuManager mainMenuManagerScript;
@@ -44,7 +44,7 @@ public class CarouselPicker : MonoBehaviour
         {
             if (i == 0)
             {
-                if (panel.anchoredPosition.x > snapThresholds[i].Item1)
+                if (panel.anchoredPosition.x > snapThresholds[i].left)
                 {
                     StartCoroutine("SmoothSnap", i);
                 }
@@ -52,7 +52,7 @@ public class CarouselPicker : MonoBehaviour
             else
             {
                 // The last item also takes the panel dragged past it
-                if ((panel.anchoredPosition.x > snapThresholds[i].Item1 || i == snapThresholds.Count - 1) && panel.anchoredPosition.x < snapThresholds[i].Item2)
+                if ((panel.anchoredPosition.x > snapThresholds[i].left || i == snapThresholds.Count - 1) && panel.anchoredPosition.x < snapThresholds[i].right)
                 {
                     StartCoroutine("SmoothSnap", i);
                 }
@@ -81,7 +81,7 @@ public class CarouselPicker : MonoBehaviour
 
         float elapsedTime = 0;
         Vector2 startingPosition = panel.anchoredPosition;
-        Vector2 targetPosition = new Vector2(snapThresholds[level].Item3, startingPosition.y);
+        Vector2 targetPosition = new Vector2(snapThresholds[level].position, startingPosition.y);
 
         while (elapsedTime < duration)
         {

@@ -27,14 +27,14 @@ public class DataHandler : MonoBehaviour {
     }
 
     public static string CreateJsonMessage(string sessionID, string message, object data, string checksum) {
-        var serializeWorkoutData = new {
+        var messageData = new {
             sessionID = sessionID,
             message = message,
             data = data,
             checksum = checksum
         };
 
-        return JsonConvert.SerializeObject(serializeWorkoutData);
+        return JsonConvert.SerializeObject(messageData);
     }
 
     public static string WriteJsonMessage<T>(T messageObject) {

@@ -79,7 +79,7 @@ public class ExpandStackController : MonoBehaviour
                 for (int j = 0; j < stackToExpand[i].Count; j++)
                 {
                     GameObject card = Instantiate(playerManagerScript.GetCard(stackToExpand[i][j]), cardsHolder);
-                    card.transform.localScale = new Vector3(1, 1, 1);
+                    card.transform.localScale = Vector3.one;
                     card.transform.localRotation = Quaternion.Euler(-90, 0, 0);
 
                     float yOffset = -(j * zOffsetPerCard);
@@ -101,9 +101,9 @@ public class ExpandStackController : MonoBehaviour
     /// Spacing shrinks as 10 / count but never below 1.6, e.g. 4 stacks give 2.5, 8 stacks give
     /// 1.6.
     /// </summary>
-    private float CalculateSpacing(float numberOfCards)
+    private float CalculateSpacing(float numberOfStacks)
     {
-        return Mathf.Max(10f / numberOfCards, 1.6f);
+        return Mathf.Max(10f / numberOfStacks, 1.6f);
     }
 
     public void HideStackDetailsPanel()

@@ -905,38 +905,26 @@ public class MainMenuManager : MonoBehaviour
         if (isForLevels)
         {
             cardsToIncludeHeader.text = "Select your level";
-            var toggleImage = additionToggle.GetComponent<RawImage>();
-            toggleImage.texture = levelCheckboxTextures[0];
+            additionToggle.GetComponent<RawImage>().texture = levelCheckboxTextures[0];
 
-            var toggleImage2 = wildcardsToggles[0].GetComponent<RawImage>();
-            toggleImage2.texture = levelCheckboxTextures[1];
-            var toggleImage3 = wildcardsToggles[1].GetComponent<RawImage>();
-            toggleImage3.texture = levelCheckboxTextures[2];
-            var toggleImage4 = wildcardsToggles[2].GetComponent<RawImage>();
-            toggleImage4.texture = levelCheckboxTextures[3];
-            var toggleImage5 = wildcardsToggles[3].GetComponent<RawImage>();
-            toggleImage5.texture = levelCheckboxTextures[4];
-            var toggleImage6 = wildcardsToggles[4].GetComponent<RawImage>();
-            toggleImage6.texture = levelCheckboxTextures[5];
+            wildcardsToggles[0].GetComponent<RawImage>().texture = levelCheckboxTextures[1];
+            wildcardsToggles[1].GetComponent<RawImage>().texture = levelCheckboxTextures[2];
+            wildcardsToggles[2].GetComponent<RawImage>().texture = levelCheckboxTextures[3];
+            wildcardsToggles[3].GetComponent<RawImage>().texture = levelCheckboxTextures[4];
+            wildcardsToggles[4].GetComponent<RawImage>().texture = levelCheckboxTextures[5];
             return;
         }
         #endregion
 
         #region For Wildcards
         cardsToIncludeHeader.text = "Cards to include";
-        var additionToggleImage = additionToggle.GetComponent<RawImage>();
-        additionToggleImage.texture = wildcardCheckboxTextures[0];
+        additionToggle.GetComponent<RawImage>().texture = wildcardCheckboxTextures[0];
 
-        var wildcardToggleImage2 = wildcardsToggles[0].GetComponent<RawImage>();
-        wildcardToggleImage2.texture = wildcardCheckboxTextures[1];
-        var wildcardToggleImage3 = wildcardsToggles[1].GetComponent<RawImage>();
-        wildcardToggleImage3.texture = wildcardCheckboxTextures[2];
-        var wildcardToggleImage4 = wildcardsToggles[2].GetComponent<RawImage>();
-        wildcardToggleImage4.texture = wildcardCheckboxTextures[3];
-        var wildcardToggleImage5 = wildcardsToggles[3].GetComponent<RawImage>();
-        wildcardToggleImage5.texture = wildcardCheckboxTextures[4];
-        var wildcardToggleImage6 = wildcardsToggles[4].GetComponent<RawImage>();
-        wildcardToggleImage6.texture = wildcardCheckboxTextures[5];
+        wildcardsToggles[0].GetComponent<RawImage>().texture = wildcardCheckboxTextures[1];
+        wildcardsToggles[1].GetComponent<RawImage>().texture = wildcardCheckboxTextures[2];
+        wildcardsToggles[2].GetComponent<RawImage>().texture = wildcardCheckboxTextures[3];
+        wildcardsToggles[3].GetComponent<RawImage>().texture = wildcardCheckboxTextures[4];
+        wildcardsToggles[4].GetComponent<RawImage>().texture = wildcardCheckboxTextures[5];
         #endregion
     }
 
@@ -996,7 +984,7 @@ public class MainMenuManager : MonoBehaviour
         // exception is only logged.
         string targetURL = serverCommunicationScript.GetBaseURL();
         string method = "/";
-        string myVersion = Application.version.ToString();
+        string myVersion = Application.version;
         Debug.Log(myVersion);
         string json = JsonUtility.ToJson(new { version = myVersion });
 

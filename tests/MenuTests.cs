@@ -52,8 +52,6 @@ public class MenuTests : GameTest
         return found.Length >= n ? JObject.Parse(found[n - 1])["data"] : null;
     }
 
-    // ---- one test per job ----
-
     [Fact]
     public void GuestTriesArePlayedKeptAcrossARestartAndStopAtZero()
     {
@@ -303,8 +301,6 @@ public class MenuTests : GameTest
         Assert.All(panels, p => Assert.False(Panel(p).activeSelf, p));
         AssertNoErrors();
     }
-
-    // ---- rules and branches the jobs rest on ----
 
     [Fact]
     public void AChallengeOffersOnlyTheInviteWhateverThePanelShowedBefore()
